@@ -491,7 +491,7 @@ namespace TSDynamicLights
                     // toggle, hence the larger allowance.
                     h += (_selected.Kind == LightKind.Point) ? 30f : 62f; // Radius vs Angle/Yaw/Pitch
                     h += 130f; /* Color */ h += 44f; /* Casts Shadows */
-                    if (_selected.Shadows != ShadowMode.None)
+                    if (_selected.Shadows != ShadowMode.Off)
                     {
                         h += 28f;
                         // The softness slider only exists for PCSS under the custom backend, the
@@ -1196,7 +1196,7 @@ namespace TSDynamicLights
             GUILayout.BeginVertical(_subCardStyle);
             // The local shadows flag is flipped along with the light so the mode buttons appear in
             // the same frame as the toggle.
-            bool shadows = light.Shadows != ShadowMode.None;
+            bool shadows = light.Shadows != ShadowMode.Off;
             if (GUILayout.Button(shadows ? T("Casts Shadows: ON", "Тени: ВКЛ") : T("Casts Shadows: OFF", "Тени: ВЫКЛ"),
                 shadows ? _btnSelectedStyle : _btnStyle, OptH24))
             { light.SetShadowCasting(!shadows); shadows = !shadows; changed = true; }

@@ -19,6 +19,10 @@ namespace TSDynamicLights.Rendering
     /// </summary>
     internal sealed class CubemapFaceCommands : IDisposable
     {
+        /// <summary>Faces of a cubemap, and the bytes of one indirect draw: five 32-bit arguments.</summary>
+        public const int CubeFaceCount = 6;
+        public const int IndirectArgsStride = 20;
+
         /// <summary>
         /// Shader property IDs: the transform buffer and per-face offset read by AddMesh draws, and
         /// the camera position that the direct path overrides while drawing.

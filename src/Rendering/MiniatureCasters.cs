@@ -64,7 +64,7 @@ namespace TSDynamicLights.Rendering
                 LightEntry light = lights[index];
                 // Disabled lights and lights with shadows off never keep a caster alive; when none
                 // remain, every creature fails the proximity test and all casters are dropped.
-                if (!light.Enabled || light.Shadows == ShadowMode.None)
+                if (!light.Enabled || light.Shadows == ShadowMode.Off)
                     continue;
                 _captureLights.Add(new LightCoverage(light));
             }

@@ -97,8 +97,8 @@ namespace TSDynamicLights.Rendering
                 float intensity = entry.Intensity * LightVolume.LodWeight(visibleDistance, distance, 12f);
                 // Intensity fades against the light distance and shadows against the shorter
                 // shadow distance; shadows are off when the engine disables them or the entry's
-                // mode is None.
-                float shadowWeight = hasShadows && entry.Shadows != ShadowMode.None
+                // mode is Off.
+                float shadowWeight = hasShadows && entry.Shadows != ShadowMode.Off
                     ? LightVolume.LodWeight(visibleDistance, shadowDistance, 8f)
                     : 0f;
                 // Weights under 0.05 become exactly 0, which Apply turns into LightShadows.None

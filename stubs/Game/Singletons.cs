@@ -1,0 +1,45 @@
+// Stand-in for the game: its singleton component bases. Instance is set when the component awakes
+// and cleared when it is destroyed.
+using UnityEngine;
+
+namespace Bounce.Singletons
+{
+    public abstract class SimpleSingletonBehaviour<T> : MonoBehaviour where T : SimpleSingletonBehaviour<T>
+    {
+        public static T Instance { get; private set; }
+        public static bool HasInstance => Instance != null;
+
+        protected virtual void Awake() => Instance = (T)this;
+
+        protected virtual void OnDestroy()
+        {
+            if (ReferenceEquals(Instance, this)) Instance = null;
+        }
+    }
+}
+
+public abstract class SingletonBehaviour<T> : MonoBehaviour where T : SingletonBehaviour<T>
+{
+    public static T Instance { get; private set; }
+    public static bool HasInstance => Instance != null;
+
+    protected virtual void Awake() => Instance = (T)this;
+
+    protected virtual void OnDestroy()
+    {
+        if (ReferenceEquals(Instance, this)) Instance = null;
+    }
+}
+
+public abstract class PhotonSimpleSingletonBehaviour<T> : MonoBehaviour where T : PhotonSimpleSingletonBehaviour<T>
+{
+    public static T Instance { get; private set; }
+    public static bool HasInstance => Instance != null;
+
+    protected virtual void Awake() => Instance = (T)this;
+
+    protected virtual void OnDestroy()
+    {
+        if (ReferenceEquals(Instance, this)) Instance = null;
+    }
+}
