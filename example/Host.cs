@@ -70,8 +70,8 @@ public sealed class Host : ILogListener
         EngineHost.SetScreen(options.Width, options.Height);
         Logger.Listeners.Clear();
         Logger.Listeners.Add(this);
-        GameHost.Printed += Print;
         GameHost.Boot();
+        GameHost.Printed += Print;
         if (options.Actor > 0) JoinRoom(options.Others);
         Paths.ConfigPath = Path.Combine(options.GameDir, "BepInEx", "config");
         Directory.CreateDirectory(Paths.ConfigPath);

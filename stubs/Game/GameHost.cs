@@ -30,6 +30,7 @@ public static class GameHost
     // EngineHost.Reset() for a fresh game.
     public static void Boot()
     {
+        Printed = null;
         GUIManager.MainMenuIsOpen = false;
         GameSettings.IsOpen = false;
         InputFieldManager.Active = false;

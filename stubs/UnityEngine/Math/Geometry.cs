@@ -14,10 +14,10 @@ namespace UnityEngine
         public float height { get => _h; set => _h = value; }
         public Vector2 position => new Vector2(_x, _y);
         public Vector2 size => new Vector2(_w, _h);
-        public float xMin => Math.Min(_x, _x + _w);
-        public float yMin => Math.Min(_y, _y + _h);
-        public float xMax => Math.Max(_x, _x + _w);
-        public float yMax => Math.Max(_y, _y + _h);
+        public float xMin => _x;
+        public float yMin => _y;
+        public float xMax => _x + _w;
+        public float yMax => _y + _h;
 
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
 
@@ -35,8 +35,8 @@ namespace UnityEngine
         private Vector3 _center, _extents;
         public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
 
-        public Vector3 center { get => _center; set => _center = value; }
-        public Vector3 extents { get => _extents; set => _extents = value; }
+        public Vector3 center => _center;
+        public Vector3 extents => _extents;
         public Vector3 size => _extents * 2f;
         public Vector3 min => _center - _extents;
         public Vector3 max => _center + _extents;

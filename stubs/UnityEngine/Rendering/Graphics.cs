@@ -14,14 +14,14 @@ namespace UnityEngine
     // Host: what the graphics device offers. By default a capable device that is not Direct3D 11.
     public static class DeviceHost
     {
-        public static bool ComputeShaders = true, Shaders = true, D3D11 = false;
-        internal static void Reset() { ComputeShaders = true; Shaders = true; D3D11 = false; }
+        public static bool ComputeShaders = true, Shaders = true, D3D11 = false, Instancing = true;
+        internal static void Reset() { ComputeShaders = true; Shaders = true; D3D11 = false; Instancing = true; }
     }
 
     public static class SystemInfo
     {
         public static bool supportsComputeShaders => DeviceHost.ComputeShaders;
-        public static bool supportsInstancing => true;
+        public static bool supportsInstancing => DeviceHost.Instancing;
         public static GraphicsDeviceType graphicsDeviceType => DeviceHost.D3D11 ? GraphicsDeviceType.Direct3D11 : GraphicsDeviceType.Vulkan;
         public static CopyTextureSupport copyTextureSupport =>
             CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
