@@ -181,7 +181,8 @@ public class LightSyncSessionTests : IDisposable
     }
 
     // Catches accepting revision 0, a same or older revision from the publisher, another board, a non-GM sender,
-    // or a corrupt snapshot (which must not consume the revision), and replacing light instances on update.
+    // or a corrupt snapshot (which must not consume the revision), replacing light instances on update, and a stalled
+    // transfer not pruned into a new request after 15 s.
     [Fact]
     public void LightSyncSessionRevisionOrdering()
     {
@@ -200,6 +201,12 @@ public class LightSyncSessionTests : IDisposable
         Assert.Equal("a,n", Ids(p));
         Assert.Same(a, p.S.Remote[0]);
         Assert.Equal(3f, a.Range);
+        var big = new byte[2000]; new Random(3).NextBytes(big);
+        p.S.Receive(1, PacketFraming.EncodeMessage(2, big, 7)[0], 0);
+        p.Tick(0); p.Tick(14);
+        Assert.Empty(p.Out);
+        p.Tick(16);
+        Assert.Equal(new[] { (1, (byte)1) }, p.Sent());
     }
 
     // Catches a follower keeping the lights of a publisher that left (or not re-asking the remaining GM),

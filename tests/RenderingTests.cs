@@ -87,10 +87,11 @@ public class RenderingTests
     [InlineData(5, 5, 0, 0.5f, 0.5f, 0.5f, 0, 0, 0, 63, 0b000101)]
     [InlineData(5, 4.2f, 0, 0.5f, 0.5f, 0.5f, 0, 0, 0, 63, 0b000101)]
     [InlineData(5, 3.4f, 0, 0.5f, 0.5f, 0.5f, 0, 0, 0, 63, 0b000001)]
+    [InlineData(5, 3.99f, 0, 0.5f, 0.5f, 0.5f, 0, 0, 0, 63, 0b000101)]
     [InlineData(0, 0, 0, 1, 1, 1, 0, 0, 0, 63, 63)]
     [InlineData(0, 0, 0, 1, 1, 1, 0, 0, 0, 0b010100, 0b010100)]
     [InlineData(5, 0, 0, 1, 1, 1, 0, 0, 0, 62, 0)]
-    [InlineData(15, 10, 10, 1, 1, 1, 10, 10, 10, 63, 0b000001)]
+    [InlineData(5, 0, 0, 1, 1, 1, 10, 0, 0, 63, 0b000010)]
     public void RenderingIntersectingFacesFollowFacePyramids(float cx, float cy, float cz, float ex, float ey, float ez,
         float eyeX, float eyeY, float eyeZ, int mask, int expected) =>
         Assert.Equal(expected, CubemapFaceCommands.IntersectingFaces(new Bounds(new Vector3(cx, cy, cz), new Vector3(ex, ey, ez) * 2f),
