@@ -371,7 +371,9 @@ namespace TSDynamicLights
         public void OnBoardChanged()
         {
             FinishGizmo(false);
+            bool wasOpen = _open;
             ReleaseTool();
+            _open = wasOpen;
             _listLabels.Clear();
             _listScroll = Vector2.zero;
             Select(null);

@@ -270,7 +270,7 @@ public sealed class JobTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(BoardFile(Board2)));
         File.WriteAllText(BoardFile(Board2), "{ not json");
         Run("board " + Board2, "frames 30");
-        Open();
+        Assert.NotNull(Window); // the panel stays open across a board switch
         Assert.NotNull(GUIScreen.Find("Cannot read this board’s lights. The file is protected."));
         Assert.Null(GUIScreen.Find("+ Point Light"));
         Run("board " + Board);
