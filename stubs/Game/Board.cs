@@ -17,18 +17,10 @@ namespace Bounce.ManagedCollections
         T[] _items = new T[8];
         int _count;
 
-        public int Count => _count;
-
         public void Add(T item)
         {
             if (_count == _items.Length) Array.Resize(ref _items, _count * 2);
             _items[_count++] = item;
-        }
-
-        public void Clear()
-        {
-            Array.Clear(_items, 0, _count);
-            _count = 0;
         }
 
         public T[] GetBufferUnsafe(out int count)
@@ -244,9 +236,9 @@ public sealed class CreatureBoardAsset : MonoBehaviour
 {
     internal CreatureMorph Morph;
 
-    public float Scale { get; internal set; } = 1f;
+    public float Scale { get; } = 1f;
     public bool IsVisible => gameObject.activeInHierarchy;
-    public bool IsExplicitlyHidden { get; internal set; }
+    public bool IsExplicitlyHidden { get; }
 
     public bool TryGetActiveMorph(ref CreatureMorph morph)
     {

@@ -70,7 +70,7 @@ namespace ExitGames.Client.Photon
         }
 
         // Raises OnEventCall for each event received since the last call (the frame start calls it).
-        public static void DeliverPending()
+        static void DeliverPending()
         {
             while (socket != null && pending.TryDequeue(out var e)) PhotonNetwork.Dispatch(e.code, e.data, e.sender);
         }

@@ -15,12 +15,11 @@ namespace BepInEx.Configuration
         readonly List<ConfigEntryBase> _entries = new();
         readonly Dictionary<(string, string), string> _fileValues = new();
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
             _owner = ownerMetadata;
             if (File.Exists(configPath)) Read();
-            else if (saveOnInit) Save();
         }
 
         void Read()
@@ -54,8 +53,7 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var sb = new StringBuilder();
-            if (_owner != null)
-                sb.Append($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}\n## Plugin GUID: {_owner.GUID}\n\n");
+            sb.Append($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}\n## Plugin GUID: {_owner.GUID}\n\n");
             foreach (var group in _entries.GroupBy(e => e.Section))
             {
                 sb.Append('[').Append(group.Key).Append("]\n\n");

@@ -16,7 +16,7 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
+        public float orthographicSize { get; } = 5f;
         public int scaledPixelWidth => Screen.width;
         public int scaledPixelHeight => Screen.height;
 

@@ -64,7 +64,7 @@ namespace UnityEngine
 
         // The old scene's objects (not those kept by DontDestroyOnLoad) are destroyed, sceneUnloaded fires, the new scene
         // becomes active, populate (if any) builds its objects, then sceneLoaded fires.
-        public static void LoadScene(string name, Action populate = null) => SceneManager.Load(name, populate);
+        public static void LoadScene(string name, Action populate) => SceneManager.Load(name, populate);
 
         public static void SetFocus(bool focus)
         {

@@ -13,7 +13,7 @@ namespace UnityEngine
         internal Scene sceneOf;
         bool _active = true;
 
-        public GameObject(string name = "New Game Object")
+        public GameObject(string name)
         {
             _name = name;
             transform = new Transform { gameObject = this };

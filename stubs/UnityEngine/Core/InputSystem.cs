@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None = 0, Escape = 60, Delete = 71 }
+    public enum Key { Delete = 71 }
 
     public class InputControl { }
 
@@ -21,25 +21,24 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class KeyControl : InputControl
     {
-        public KeyControl(Key keyCode = Key.None) { this.keyCode = keyCode; }
-        public Key keyCode { get; set; }
+        public KeyControl(Key keyCode) { this.keyCode = keyCode; }
+        public Key keyCode { get; }
     }
 }
 
 namespace Unity.Collections
 {
-    public enum Allocator { Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Persistent = 4 }
 
     // A plain managed list in place of native memory.
     public struct NativeList<T> where T : struct
     {
         readonly List<T> _items;
 
-        public NativeList(Allocator allocator) : this(0, allocator) { }
-        public NativeList(int initialCapacity, Allocator allocator) { _items = new List<T>(initialCapacity); }
+        public NativeList(Allocator allocator) { _items = new List<T>(); }
 
         public int Length => _items?.Count ?? 0;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
         public void Add(T value) => _items.Add(value);
     }
 }

@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Canvas : Behaviour
     {
@@ -30,7 +30,7 @@ namespace UnityEngine.UI
 
     public class InputField : MonoBehaviour
     {
-        public bool isFocused { get; set; } // set by the host
+        public bool isFocused { get; }
     }
 }
 
@@ -39,7 +39,7 @@ namespace UnityEngine.EventSystems
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; set; }
+        public GameObject currentSelectedGameObject { get; }
 
         void OnEnable() => current = this;
         void OnDisable() { if (current == this) current = null; }
@@ -85,6 +85,6 @@ namespace TMPro
 
     public class TMP_InputField : UnityEngine.MonoBehaviour
     {
-        public bool isFocused { get; set; } // set by the host
+        public bool isFocused { get; }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: GUI and GUIUtility (immediate-mode controls, input, focus and recording of what is drawn).
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -8,7 +7,7 @@ namespace UnityEngine
     internal static class GUIState
     {
         internal struct Clip { public Rect rect; public Vector2 origin; }
-        internal sealed class WindowCtx { public int id; public Rect rect; public GUIScreenItem item; }
+        internal sealed class WindowCtx { public Rect rect; public GUIScreenItem item; }
 
         internal static readonly List<Clip> clips = new List<Clip>();
         internal static Vector2 Origin => clips.Count > 0 ? clips[clips.Count - 1].origin : Vector2.zero;
@@ -68,7 +67,7 @@ namespace UnityEngine
         internal static bool IsRepaint => Event.current != null && Event.current.type == EventType.Repaint;
 
         // Records a drawn element in screen coordinates (after groups, scroll views and GUI.matrix); hidden ones are skipped.
-        internal static GUIScreenItem Record(string kind, Rect local, string text, GUIStyle style, float value = 0f)
+        internal static GUIScreenItem Record(string kind, Rect local, string text, float value = 0f)
         {
             if (!recording || !IsRepaint) return null;
             Vector2 o = Origin;
@@ -87,8 +86,7 @@ namespace UnityEngine
             if (visible.width <= 0f || visible.height <= 0f) return null;
             var item = new GUIScreenItem
             {
-                Kind = kind, Text = text ?? "", Rect = visible, FullRect = full, Value = value, Window = window?.item,
-                Color = color, Style = style
+                Kind = kind, Text = text ?? "", Rect = visible, FullRect = full, Value = value, Window = window?.item
             };
             items.Add(item);
             return item;
@@ -114,19 +112,18 @@ namespace UnityEngine
         }
         public static GUISkin skin => GUIState.skin ??= GUISkin.CreateDefault();
 
-        public static void Label(Rect position, string text, GUIStyle style) => GUIState.Record("label", position, text, style);
+        public static void Label(Rect position, string text, GUIStyle style) => GUIState.Record("label", position, text);
 
         public static void DrawTexture(Rect position, Texture image)
         {
-            GUIScreenItem item = GUIState.Record("texture", position, image != null ? image.name : "", null);
-            if (item != null) item.Texture = image;
+            GUIState.Record("texture", position, image != null ? image.name : "");
         }
 
-        internal static void Box(Rect position, GUIContent content, GUIStyle style) => GUIState.Record("box", position, content?.text, style);
+        internal static void Box(Rect position, GUIContent content) => GUIState.Record("box", position, content?.text);
 
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(position, content?.text, style);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(position, content?.text);
 
-        internal static bool DoButton(Rect position, string text, GUIStyle style)
+        internal static bool DoButton(Rect position, string text)
         {
             int id = GUIState.NextId();
             Event e = Event.current;
@@ -147,7 +144,7 @@ namespace UnityEngine
                     }
                     break;
                 case EventType.Repaint:
-                    GUIState.Record("button", position, text, style);
+                    GUIState.Record("button", position, text);
                     break;
             }
             return false;
@@ -175,8 +172,8 @@ namespace UnityEngine
                     if (GUIState.hotControl == id) { GUIState.hotControl = 0; e.Use(); }
                     break;
                 case EventType.Repaint:
-                    GUIScreenItem item = GUIState.Record("slider", position, "", slider, value);
-                    if (item != null) { item.Min = leftValue; item.Max = rightValue; item.ThumbWidth = thumbWidth; }
+                    GUIScreenItem item = GUIState.Record("slider", position, "", value);
+                    if (item != null) { item.Min = leftValue; item.Max = rightValue; }
                     break;
             }
             return value;
@@ -189,7 +186,7 @@ namespace UnityEngine
             return left + (right - left) * t;
         }
 
-        internal static string DoTextField(Rect position, string text, int maxLength, GUIStyle style)
+        internal static string DoTextField(Rect position, string text, int maxLength)
         {
             int id = GUIState.NextId();
             Event e = Event.current;
@@ -212,7 +209,7 @@ namespace UnityEngine
                     }
                     break;
                 case EventType.Repaint:
-                    GUIScreenItem item = GUIState.Record("textfield", position, text, style);
+                    GUIScreenItem item = GUIState.Record("textfield", position, text);
                     if (item != null) { GUIState.names.TryGetValue(id, out item.Name); item.Focused = GUIState.keyboardControl == id; }
                     break;
             }
@@ -224,8 +221,8 @@ namespace UnityEngine
         {
             GUIState.WindowCtx outer = GUIState.window;
             int outerBase = GUIState.idBase, outerCount = GUIState.idCount;
-            var ctx = new GUIState.WindowCtx { id = id, rect = clientRect };
-            GUIScreenItem item = GUIState.Record("window", clientRect, text, style);
+            var ctx = new GUIState.WindowCtx { rect = clientRect };
+            GUIScreenItem item = GUIState.Record("window", clientRect, text);
             ctx.item = item;
             GUIState.window = ctx;
             GUIState.idBase = unchecked(id * 7919 + 17); GUIState.idCount = 0;

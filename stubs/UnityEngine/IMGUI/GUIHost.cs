@@ -92,19 +92,8 @@ namespace UnityEngine
         public float Value, Min, Max; // sliders
         public bool Focused;         // text field with keyboard focus
         public GUIScreenItem Window; // the window it was drawn in, or null
-        public Color Color;          // GUI.color when drawn
-        public GUIStyle Style;
-        public Texture Texture;
-        internal float ThumbWidth;
 
         public Vector2 Center => new Vector2(Rect.x + Rect.width * 0.5f, Rect.y + Rect.height * 0.5f);
-
-        // The screen point where a press makes this slider take the given value.
-        public Vector2 SliderPoint(float value)
-        {
-            float t = Max != Min ? Mathf.Clamp01((value - Min) / (Max - Min)) : 0f;
-            return new Vector2(FullRect.x + ThumbWidth * 0.5f + t * (FullRect.width - ThumbWidth), FullRect.y + FullRect.height * 0.5f);
-        }
 
         public override string ToString()
         {

@@ -336,13 +336,13 @@ namespace UnityEngine
             GUI.Label(GUILayoutUtility.DoRect(new GUIContent(text), style, options), text, style);
 
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) =>
-            GUI.DoButton(GUILayoutUtility.DoRect(new GUIContent(text), style, options), text, style);
+            GUI.DoButton(GUILayoutUtility.DoRect(new GUIContent(text), style, options), text);
 
         public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) =>
-            GUI.Box(GUILayoutUtility.DoRect(content, style, options), content, style);
+            GUI.Box(GUILayoutUtility.DoRect(content, style, options), content);
 
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) =>
-            GUI.DoTextField(GUILayoutUtility.DoRect(new GUIContent(text), style, options), text, maxLength, style);
+            GUI.DoTextField(GUILayoutUtility.DoRect(new GUIContent(text), style, options), text, maxLength);
 
         public static void Space(float pixels)
         {

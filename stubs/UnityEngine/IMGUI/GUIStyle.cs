@@ -4,9 +4,9 @@ using System;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextClipping { Overflow, Clip }
+    public enum TextAnchor { MiddleLeft = 3, MiddleCenter, MiddleRight }
+    public enum FontStyle { Normal, Bold }
+    public enum TextClipping { Clip = 1 }
 
     public class RectOffset
     {
@@ -28,9 +28,8 @@ namespace UnityEngine
     public class GUIStyle
     {
         static GUIStyle s_None;
-        public static GUIStyle none => s_None ??= new GUIStyle { name = "none" };
+        public static GUIStyle none => s_None ??= new GUIStyle();
 
-        internal string name = "";
         public Font font;
         public int fontSize;
         public FontStyle fontStyle;
@@ -46,7 +45,7 @@ namespace UnityEngine
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
-            name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
+            font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
             clipping = other.clipping; wordWrap = other.wordWrap; stretchWidth = other.stretchWidth;
             fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
             margin = other.margin.Copy(); padding = other.padding.Copy(); border = other.border.Copy(); overflow = other.overflow.Copy();
@@ -62,7 +61,7 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(text)) return 0f;
             int longest = 0;
             foreach (string line in text.Split('\n')) longest = Math.Max(longest, line.Length);
-            return (float)Math.Ceiling(longest * Size * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.6f : 0.55f));
+            return (float)Math.Ceiling(longest * Size * (fontStyle == FontStyle.Bold ? 0.6f : 0.55f));
         }
         internal float ContentWidth(GUIContent content) => TextWidth(content?.text) + padding.horizontal;
         internal float ContentHeight(GUIContent content, float width)
@@ -86,24 +85,23 @@ namespace UnityEngine
 
     public sealed class GUISkin
     {
-        public Font font;
         public GUIStyle box, label, button, textField, window, horizontalSlider, horizontalSliderThumb, verticalScrollbar, scrollView;
 
         // Unity's built-in skin, roughly: margins, paddings and fixed sizes only.
         internal static GUISkin CreateDefault()
         {
-            static GUIStyle S(string name, RectOffset margin, RectOffset padding) => new GUIStyle { name = name, margin = margin, padding = padding };
+            static GUIStyle S(RectOffset margin, RectOffset padding) => new GUIStyle { margin = margin, padding = padding };
             var skin = new GUISkin
             {
-                box = S("box", new RectOffset(4, 4, 4, 4), new RectOffset(4, 4, 4, 4)),
-                label = S("label", new RectOffset(4, 4, 2, 2), new RectOffset(2, 2, 1, 2)),
-                button = S("button", new RectOffset(4, 4, 3, 3), new RectOffset(6, 6, 3, 3)),
-                textField = S("textfield", new RectOffset(4, 4, 2, 2), new RectOffset(3, 3, 3, 3)),
-                window = S("window", new RectOffset(0, 0, 0, 0), new RectOffset(8, 8, 18, 8)),
-                horizontalSlider = S("horizontalslider", new RectOffset(4, 4, 4, 4), new RectOffset(-1, -1, 0, 0)),
-                horizontalSliderThumb = S("horizontalsliderthumb", new RectOffset(7, 7, 0, 0), new RectOffset(7, 7, 0, 0)),
-                verticalScrollbar = S("verticalscrollbar", new RectOffset(4, 4, 0, 0), new RectOffset(0, 0, 0, 0)),
-                scrollView = S("scrollview", new RectOffset(0, 0, 0, 0), new RectOffset(0, 0, 0, 0)),
+                box = S(new RectOffset(4, 4, 4, 4), new RectOffset(4, 4, 4, 4)),
+                label = S(new RectOffset(4, 4, 2, 2), new RectOffset(2, 2, 1, 2)),
+                button = S(new RectOffset(4, 4, 3, 3), new RectOffset(6, 6, 3, 3)),
+                textField = S(new RectOffset(4, 4, 2, 2), new RectOffset(3, 3, 3, 3)),
+                window = S(new RectOffset(0, 0, 0, 0), new RectOffset(8, 8, 18, 8)),
+                horizontalSlider = S(new RectOffset(4, 4, 4, 4), new RectOffset(-1, -1, 0, 0)),
+                horizontalSliderThumb = S(new RectOffset(7, 7, 0, 0), new RectOffset(7, 7, 0, 0)),
+                verticalScrollbar = S(new RectOffset(4, 4, 0, 0), new RectOffset(0, 0, 0, 0)),
+                scrollView = S(new RectOffset(0, 0, 0, 0), new RectOffset(0, 0, 0, 0)),
             };
             skin.label.wordWrap = true;
             skin.label.normal.textColor = skin.button.normal.textColor = skin.textField.normal.textColor = skin.window.normal.textColor = skin.box.normal.textColor = new Color(0.9f, 0.9f, 0.9f, 1f);
@@ -117,9 +115,8 @@ namespace UnityEngine
 
     public class Font : Object
     {
-        internal string[] names = Array.Empty<string>();
         internal int size;
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font { names = (string[])fontnames.Clone(), size = size };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font { size = size };
     }
 
     public class Texture2D : Texture

@@ -69,10 +69,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        internal static readonly Dictionary<string, Object> s_assets = new Dictionary<string, Object>();
-
-        // Host: makes an asset loadable under a path (e.g. the game's "CreatureTorch" prefab).
-        public static void Register(string path, Object asset) => s_assets[path] = asset;
-        public static T Load<T>(string path) where T : Object => s_assets.TryGetValue(path, out Object asset) ? asset as T : null;
+        // The game stand-in ships no resources, so no path is found.
+        public static T Load<T>(string path) where T : Object => null;
     }
 }

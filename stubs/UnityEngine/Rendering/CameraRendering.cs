@@ -6,9 +6,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    public enum CameraClearFlags { SolidColor = 2 }
+    public enum RenderingPath { UsePlayerSettings = -1, Forward = 1, DeferredShading = 3 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1 }
 
     public partial class Camera
     {
@@ -17,7 +17,7 @@ namespace UnityEngine
 
         public DepthTextureMode depthTextureMode { get; set; }
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public CameraClearFlags clearFlags { get; set; }
         public int cullingMask { get; set; } = -1;
         public bool allowMSAA { get; set; } = true;
         public bool allowHDR { get; set; } = true;
@@ -32,7 +32,6 @@ namespace UnityEngine
         }
 
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => _buffers.RemoveAll(b => b.evt == evt && b.buffer == buffer);
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => _buffers.Where(b => b.evt == evt).Select(b => b.buffer).ToArray();
 
         // Host: every attached buffer with its event, in the order they were added.
         public IReadOnlyList<(CameraEvent evt, CommandBuffer buffer)> AttachedCommandBuffers => _buffers;

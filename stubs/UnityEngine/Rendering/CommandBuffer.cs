@@ -6,35 +6,20 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum CameraEvent
-    {
-        BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer,
-        BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque,
-        BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha,
-        BeforeImageEffects, AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares
-    }
+    public enum CameraEvent { AfterFinalPass = 9, BeforeForwardOpaque = 10 }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2, Depth = 3, DepthNormals = 4, GBuffer0 = 10 }
+    public enum MeshTopology { Triangles = 0 }
+    public enum BuiltinRenderTextureType { None = 0, CameraTarget = 2 }
 
-    public readonly struct RenderTargetIdentifier : IEquatable<RenderTargetIdentifier>
+    public readonly struct RenderTargetIdentifier
     {
         public readonly BuiltinRenderTextureType Type;
         public readonly int NameId;
-        public readonly Texture Texture;
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) { Type = type; NameId = -1; Texture = null; }
-        public RenderTargetIdentifier(int nameID) { Type = BuiltinRenderTextureType.None; NameId = nameID; Texture = null; }
-        public RenderTargetIdentifier(Texture texture) { Type = BuiltinRenderTextureType.None; NameId = -1; Texture = texture; }
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) { Type = type; NameId = -1; }
+        public RenderTargetIdentifier(int nameID) { Type = BuiltinRenderTextureType.None; NameId = nameID; }
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
         public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
-        public static implicit operator RenderTargetIdentifier(Texture texture) => new RenderTargetIdentifier(texture);
-        public bool Equals(RenderTargetIdentifier o) => Type == o.Type && NameId == o.NameId && ReferenceEquals(Texture, o.Texture);
-        public override bool Equals(object o) => o is RenderTargetIdentifier r && Equals(r);
-        public override int GetHashCode() => ((int)Type * 397) ^ NameId;
-        public static bool operator ==(RenderTargetIdentifier a, RenderTargetIdentifier b) => a.Equals(b);
-        public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
-        public override string ToString() =>
-            Texture is not null ? Fmt.Value(Texture) : NameId >= 0 ? Shader.NameOf(NameId) : Type.ToString();
+        public override string ToString() => NameId >= 0 ? Shader.NameOf(NameId) : Type.ToString();
     }
 
     // One recorded call: its name, its arguments as passed, and a copy of its property block taken at the time of the call.
@@ -57,7 +42,7 @@ namespace UnityEngine.Rendering
         }
     }
 
-    public class CommandBuffer : IDisposable
+    public class CommandBuffer
     {
         readonly List<Command> _commands = new List<Command>();
         public string name { get; set; } = "";
@@ -72,7 +57,6 @@ namespace UnityEngine.Rendering
 
         public void Clear() => _commands.Clear();
         public void Release() { _commands.Clear(); Released = true; }
-        public void Dispose() => Release();
 
         public void SetGlobalFloat(int nameID, float value) => Add(nameof(SetGlobalFloat), null, nameID, value);
         public void SetGlobalVector(int nameID, Vector4 value) => Add(nameof(SetGlobalVector), null, nameID, value);
@@ -86,10 +70,9 @@ namespace UnityEngine.Rendering
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount,
             int instanceCount, MaterialPropertyBlock properties) =>
             Add(nameof(DrawProcedural), properties, matrix, material, shaderPass, topology, vertexCount, instanceCount);
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1,
-            MaterialPropertyBlock properties = null) =>
-            Add(nameof(DrawMesh), properties, mesh, matrix, material, submeshIndex, shaderPass);
-        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex = 0, int shaderPass = -1) =>
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) =>
+            Add(nameof(DrawMesh), null, mesh, matrix, material, submeshIndex, shaderPass);
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) =>
             Add(nameof(DrawRenderer), null, renderer, material, submeshIndex, shaderPass);
         public void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, int shaderPass, GraphicsBuffer bufferWithArgs,
             int argsOffset, MaterialPropertyBlock properties) =>

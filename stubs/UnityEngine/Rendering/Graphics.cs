@@ -8,8 +8,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum ShadowQuality { Disable, HardOnly, All }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum ShadowQuality { Disable, All = 2 }
+    public enum ColorSpace { Linear = 1 }
 
     // Host: what the graphics device offers. By default a capable device that is not Direct3D 11.
     public static class DeviceHost
@@ -23,8 +23,7 @@ namespace UnityEngine
         public static bool supportsComputeShaders => DeviceHost.ComputeShaders;
         public static bool supportsInstancing => DeviceHost.Instancing;
         public static GraphicsDeviceType graphicsDeviceType => DeviceHost.D3D11 ? GraphicsDeviceType.Direct3D11 : GraphicsDeviceType.Vulkan;
-        public static CopyTextureSupport copyTextureSupport =>
-            CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
+        public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.DifferentTypes;
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
         public static bool IsFormatSupported(GraphicsFormat format, FormatUsage usage) => format != GraphicsFormat.None;
     }
@@ -76,7 +75,7 @@ namespace UnityEngine
         // The matrix as given (OpenGL clip convention).
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
 
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) =>
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) =>
             RenderRecord.Add(new RenderPass("Clear", null, RenderTexture.active, Graphics.ActiveFace, null,
                 (clearDepth ? "depth " : "") + (clearColor ? "color " + Fmt.Value(backgroundColor) : "")));
 
@@ -91,13 +90,12 @@ namespace UnityEngine
         public readonly Texture Target;
         public readonly CubemapFace Face;
         public readonly Vector3 Position;   // the eye: the camera's position, or the one GL.modelview puts at the origin
-        public readonly bool InvertCulling;
         public readonly IReadOnlyList<(CameraEvent? evt, string buffer, Command[] commands)> Buffers;
         public readonly string Detail;
 
         internal RenderPass(string kind, Camera camera, Texture target, CubemapFace face, (CameraEvent?, CommandBuffer)[] buffers, string detail = null)
         {
-            Kind = kind; Camera = camera?.name; Target = target; Face = face; Detail = detail; InvertCulling = GL.invertCulling;
+            Kind = kind; Camera = camera?.name; Target = target; Face = face; Detail = detail;
             Position = camera != null ? camera.transform.position : GL.modelview.inverse.MultiplyPoint3x4(Vector3.zero);
             Buffers = (buffers ?? new (CameraEvent?, CommandBuffer)[0]).Select(b => (b.Item1, b.Item2.name, b.Item2.Commands.ToArray())).ToArray();
         }
@@ -119,10 +117,6 @@ namespace UnityEngine
     {
         static readonly List<RenderPass> s_passes = new List<RenderPass>();
         public static IReadOnlyList<RenderPass> Passes => s_passes;
-
-        // The textures that were drawn into (not only cleared) this frame.
-        public static IReadOnlyList<Texture> RenderedTextures =>
-            s_passes.Where(p => p.Kind != "Clear" && p.Target != null).Select(p => p.Target).Distinct().ToArray();
 
         public static string DescribeCamera(Camera camera)
         {
@@ -153,15 +147,14 @@ namespace UnityEngine
             RenderTexture.active = null;
             Graphics.Reset();
             GL.Reset();
-            Resources.s_assets.Clear();
         }
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+    [Flags] public enum CopyTextureSupport { DifferentTypes = 4 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Vulkan = 21 }
 
     public static class GraphicsSettings
     {

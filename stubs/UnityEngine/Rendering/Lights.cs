@@ -3,9 +3,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
+    public enum LightType { Spot = 0, Point = 2 }
     public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum LightRenderMode { Auto }
 
     public sealed class Light : Behaviour
     {
@@ -27,11 +27,10 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        // Unity's built-in layers; the host names the game's own layers with SetLayerName.
+        // Unity's built-in layers.
         static readonly string[] s_names = new string[32];
         static LayerMask() { s_names[0] = "Default"; s_names[1] = "TransparentFX"; s_names[2] = "Ignore Raycast"; s_names[4] = "Water"; s_names[5] = "UI"; }
 
-        public static void SetLayerName(int layer, string name) => s_names[layer] = name;
         public static int NameToLayer(string layerName) => layerName == null ? -1 : System.Array.IndexOf(s_names, layerName);
 
         // Unknown names add nothing to the mask.
@@ -50,5 +49,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
+    public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1 }
 }

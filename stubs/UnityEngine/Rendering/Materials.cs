@@ -90,15 +90,11 @@ namespace UnityEngine
         public IReadOnlyDictionary<int, object> Values => _values;
         public void Clear() => _values.Clear();
         public void SetVector(int nameID, Vector4 value) => _values[nameID] = value;
-        public void SetFloat(int nameID, float value) => _values[nameID] = value;
         public void SetInt(int nameID, int value) => _values[nameID] = value;
         public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
         public void SetBuffer(int nameID, ComputeBuffer value) => _values[nameID] = value;
 
-        public Vector4 GetVector(int nameID) => _values.TryGetValue(nameID, out object v) && v is Vector4 x ? x : Vector4.zero;
-        public float GetFloat(int nameID) => _values.TryGetValue(nameID, out object v) && v is float x ? x : 0f;
         public int GetInt(int nameID) => _values.TryGetValue(nameID, out object v) && v is int x ? x : 0;
-        public Texture GetTexture(int nameID) => _values.TryGetValue(nameID, out object v) ? v as Texture : null;
 
         internal MaterialPropertyBlock Copy()
         {

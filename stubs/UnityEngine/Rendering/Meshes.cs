@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cube = 3 }
 
     public sealed class Mesh : Object
     {
@@ -14,33 +14,20 @@ namespace UnityEngine
 
         public Vector3[] vertices
         {
-            get => (Vector3[])_vertices.Clone();
             set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); }
         }
 
         // Setting the triangles makes one submesh of them.
         public int[] triangles
         {
-            get { var all = new List<int>(); foreach (var s in _subMeshes) all.AddRange(s.indices); return all.ToArray(); }
             set { _subMeshes.Clear(); _subMeshes.Add(((int[])value.Clone(), 0)); RecalculateBounds(); }
         }
 
-        public int subMeshCount
-        {
-            get => _subMeshes.Count;
-            set { while (_subMeshes.Count > value) _subMeshes.RemoveAt(_subMeshes.Count - 1); while (_subMeshes.Count < value) _subMeshes.Add((new int[0], 0)); }
-        }
+        public int subMeshCount => _subMeshes.Count;
 
         public Bounds bounds { get; set; }
         public int blendShapeCount => 0;
         public void MarkDynamic() { }
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
-        {
-            if (submesh >= _subMeshes.Count) subMeshCount = submesh + 1;
-            _subMeshes[submesh] = ((int[])triangles.Clone(), baseVertex);
-            if (calculateBounds) RecalculateBounds();
-        }
 
         public uint GetIndexCount(int submesh) => (uint)_subMeshes[submesh].indices.Length;
         public uint GetBaseVertex(int submesh) => (uint)_subMeshes[submesh].baseVertex;
@@ -120,12 +107,11 @@ namespace UnityEngine
 
     public sealed class SkinnedMeshRenderer : Renderer
     {
-        readonly Dictionary<int, float> _weights = new Dictionary<int, float>();
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
         internal override Mesh BoundsMesh => sharedMesh;
-        public float GetBlendShapeWeight(int index) => _weights.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => _weights[index] = value;
+        // Meshes here have no blend shapes.
+        public float GetBlendShapeWeight(int index) => 0f;
 
         // No skinning is computed: the baked mesh is the shared mesh's geometry at its current pose.
         public void BakeMesh(Mesh mesh, bool useScale)
@@ -137,5 +123,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }

@@ -5,10 +5,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RFloat = 18, RGFloat = 19, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, RFloat = 14, RGFloat = 12, R8 = 16 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4, RFloat = 18 }
+    public enum RenderTextureFormat { ARGB32 = 0, R8 = 16 }
     public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
 
     public class Texture : Object
@@ -25,11 +25,9 @@ namespace UnityEngine
         bool _created;
         public RenderTexture(int width, int height, int depth, GraphicsFormat format, int mipCount)
         {
-            this.width = width; this.height = height; this.depth = depth; graphicsFormat = format; this.mipCount = mipCount;
+            this.width = width; this.height = height; graphicsFormat = format;
         }
 
-        public int depth { get; set; }
-        public int mipCount { get; }
         public GraphicsFormat graphicsFormat { get; set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
@@ -47,10 +45,9 @@ namespace UnityEngine
         readonly Color[][] _faces = new Color[6][];
         public Cubemap(int width, TextureFormat format, bool mipChain)
         {
-            this.width = height = width; this.format = format; dimension = TextureDimension.Cube;
+            this.width = height = width; dimension = TextureDimension.Cube;
         }
 
-        public TextureFormat format { get; }
         bool isReadable = true;
 
         public void SetPixels(Color[] colors, CubemapFace face)
@@ -65,11 +62,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+    public enum TextureDimension { Tex2D = 2, Cube = 4 }
 }
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 8, R32_SFloat = 49, R32G32_SFloat = 50, R32G32B32A32_SFloat = 52 }
-    public enum FormatUsage { Sample = 0, Linear = 1, Sparse = 2, Render = 3, Blend = 4, GetPixels = 5, SetPixels = 6 }
+    public enum GraphicsFormat { None = 0, R32_SFloat = 49, R32G32_SFloat = 50 }
+    public enum FormatUsage { Sample = 0, Render = 3 }
 }
