@@ -104,7 +104,7 @@ public sealed class Host : ILogListener
         string command = space < 0 ? line : line.Substring(0, space);
         string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
         string[] words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        bool on = words.Length > 0 && words[^1] == "on" || words.Length > 0 && words[^1] == "open";
+        bool on = words.Length > 0 && (words[^1] == "on" || words[^1] == "open");
         switch (command)
         {
             case "frames": Frame(int.Parse(rest)); return true;

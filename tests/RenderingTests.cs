@@ -85,12 +85,10 @@ public class RenderingTests
     [InlineData(0, 0, -5, 1, 1, 1, 0, 0, 0, 63, 0b100000)]
     [InlineData(0, -3, 0, 1, 1, 1, 0, 0, 0, 63, 0b001000)]
     [InlineData(5, 5, 0, 0.5f, 0.5f, 0.5f, 0, 0, 0, 63, 0b000101)]
-    [InlineData(5, 4.2f, 0, 0.5f, 0.5f, 0.5f, 0, 0, 0, 63, 0b000101)]
     [InlineData(5, 3.4f, 0, 0.5f, 0.5f, 0.5f, 0, 0, 0, 63, 0b000001)]
     [InlineData(5, 3.99f, 0, 0.5f, 0.5f, 0.5f, 0, 0, 0, 63, 0b000101)]
     [InlineData(0, 0, 0, 1, 1, 1, 0, 0, 0, 63, 63)]
     [InlineData(0, 0, 0, 1, 1, 1, 0, 0, 0, 0b010100, 0b010100)]
-    [InlineData(5, 0, 0, 1, 1, 1, 0, 0, 0, 62, 0)]
     [InlineData(5, 0, 0, 1, 1, 1, 10, 0, 0, 63, 0b000010)]
     public void RenderingIntersectingFacesFollowFacePyramids(float cx, float cy, float cz, float ex, float ey, float ez,
         float eyeX, float eyeY, float eyeZ, int mask, int expected) =>

@@ -128,8 +128,7 @@ public sealed class ZoneGpuState
         if (groups == 0) return;
         computeShader.SetBuffer(kernel, InstancesId, _transforms);
         computeShader.SetInt(CountId, MostRecentTotalInstanceCount);
-        if (commands != null) commands.DispatchCompute(computeShader, kernel, groups, 1, 1);
-        else computeShader.Dispatch(kernel, groups, 1, 1);
+        computeShader.Dispatch(kernel, groups, 1, 1);
     }
 
     internal void Release()

@@ -65,7 +65,6 @@ public static class GameHost
         viewPoint.StandardOccluderShader = new Shader("Hidden/Standard Occluder");
         Persistent<PhotonConnectionManager>("Photon Connection Manager");
         Persistent<EventSystem>("EventSystem");
-        BoardSessionManager.RefreshRoster();
         ShowLogin();
     }
 

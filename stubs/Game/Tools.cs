@@ -213,12 +213,12 @@ public sealed class BoardToolManager : SingletonBehaviour<BoardToolManager>
     protected override void Awake()
     {
         base.Awake();
-        ControllerManager.OnEscapePress += OnEscape;
+        ControllerManager.OnEscapePress += ControllerManager_OnEscapePress;
     }
 
     protected override void OnDestroy()
     {
-        ControllerManager.OnEscapePress -= OnEscape;
+        ControllerManager.OnEscapePress -= ControllerManager_OnEscapePress;
         if (ReferenceEquals(Instance, this)) CurrentTool = null;
         base.OnDestroy();
     }
@@ -247,8 +247,6 @@ public sealed class BoardToolManager : SingletonBehaviour<BoardToolManager>
         if (old != null) old.EndTool();
         tool.BeginTool();
     }
-
-    void OnEscape() => ControllerManager_OnEscapePress();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ControllerManager_OnEscapePress()

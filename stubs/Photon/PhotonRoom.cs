@@ -36,7 +36,7 @@ namespace ExitGames.Client.Photon
             PhotonRoom.portBase = portBase;
             PhotonRoom.localActor = localActor;
             members.Clear();
-            foreach (var kv in othersIsGm) if (kv.Key != localActor) members[kv.Key] = kv.Value;
+            foreach (var kv in othersIsGm) members[kv.Key] = kv.Value;
             members[localActor] = localIsGm;
             LocalPlayer = new PhotonPlayer(localActor);
             OtherPlayers = members.Keys.Where(a => a != localActor).OrderBy(a => a).Select(a => new PhotonPlayer(a)).ToArray();

@@ -19,8 +19,8 @@ namespace UnityEngine
             RenderingHost.BeginFrame();
             FrameStarted?.Invoke();
             HostInput.Apply();
-            foreach (MonoBehaviour b in Messages.Sorted()) if (!b.destroyed && b.isActiveAndEnabled) Messages.Send(b, "Update");
-            foreach (MonoBehaviour b in Messages.Sorted()) if (!b.destroyed && b.isActiveAndEnabled) Messages.Send(b, "LateUpdate");
+            Messages.Broadcast("Update");
+            Messages.Broadcast("LateUpdate");
             foreach (Camera cam in Camera.all.ToArray())
             {
                 if (cam.destroyed || !cam.isActiveAndEnabled) continue;
@@ -66,11 +66,7 @@ namespace UnityEngine
         // becomes active, populate (if any) builds its objects, then sceneLoaded fires.
         public static void LoadScene(string name, Action populate) => SceneManager.Load(name, populate);
 
-        public static void SetFocus(bool focus)
-        {
-            foreach (MonoBehaviour b in Messages.Sorted())
-                if (!b.destroyed && b.isActiveAndEnabled) Messages.Send(b, "OnApplicationFocus", focus);
-        }
+        public static void SetFocus(bool focus) => Messages.Broadcast("OnApplicationFocus", focus);
 
         public static void SetScreen(int width, int height)
         {

@@ -169,6 +169,12 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Log(b.GetType().Name + "." + name, e.InnerException); }
         }
 
+        // To every live, enabled behaviour of an active object, in order.
+        internal static void Broadcast(string name, object arg = null)
+        {
+            foreach (MonoBehaviour b in Sorted()) if (!b.destroyed && b.isActiveAndEnabled) Send(b, name, arg);
+        }
+
         internal static void Log(string where, Exception e) => Console.Error.WriteLine("[engine] exception in " + where + ": " + e);
 
         static int Order(MonoBehaviour b)

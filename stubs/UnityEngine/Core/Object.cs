@@ -75,11 +75,7 @@ namespace UnityEngine
             {
                 var tree = new List<GameObject>();
                 go.Collect(tree);
-                if (go.activeInHierarchy)
-                    foreach (GameObject g in tree)
-                        if (g.activeInHierarchy)
-                            foreach (Component c in g.components.ToArray())
-                                if (c is MonoBehaviour b && b.awoken && b.enabled && !b.destroyed) Messages.Send(b, "OnDisable");
+                if (go.activeInHierarchy) GameObject.Propagate(go, false);
                 foreach (GameObject g in tree)
                     foreach (Component c in g.components.ToArray()) Finish(c);
                 foreach (GameObject g in tree) { g.destroyed = true; GameObject.all.Remove(g); }

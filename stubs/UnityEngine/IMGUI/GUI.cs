@@ -20,7 +20,6 @@ namespace UnityEngine
         internal static Vector2 dragMouse, dragStart;
         internal static Color color = Color.white;
         internal static Matrix4x4 matrix = Matrix4x4.identity;
-        internal static bool matrixIdentity = true;
         internal static GUISkin skin;
 
         internal static bool recording;
@@ -72,7 +71,7 @@ namespace UnityEngine
             if (!recording || !IsRepaint) return null;
             Vector2 o = Origin;
             Rect full = new Rect(local.x + o.x, local.y + o.y, local.width, local.height);
-            if (!matrixIdentity)
+            if (matrix != Matrix4x4.identity)
             {
                 float x0 = float.MaxValue, y0 = float.MaxValue, x1 = float.MinValue, y1 = float.MinValue;
                 foreach (Vector2 c in new[] { new Vector2(full.xMin, full.yMin), new Vector2(full.xMax, full.yMax), new Vector2(full.xMin, full.yMax), new Vector2(full.xMax, full.yMin) })
@@ -95,7 +94,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             clips.Clear(); idBase = idCount = hotControl = keyboardControl = 0; nextName = null; names.Clear(); window = null;
-            color = Color.white; matrix = Matrix4x4.identity; matrixIdentity = true; skin = null; recording = false; items.Clear();
+            color = Color.white; matrix = Matrix4x4.identity; skin = null; recording = false; items.Clear();
             Event.current = null;
         }
     }
@@ -105,11 +104,7 @@ namespace UnityEngine
         public delegate void WindowFunction(int id);
 
         public static Color color { get => GUIState.color; set => GUIState.color = value; }
-        public static Matrix4x4 matrix
-        {
-            get => GUIState.matrix;
-            set { GUIState.matrix = value; GUIState.matrixIdentity = value == Matrix4x4.identity; }
-        }
+        public static Matrix4x4 matrix { get => GUIState.matrix; set => GUIState.matrix = value; }
         public static GUISkin skin => GUIState.skin ??= GUISkin.CreateDefault();
 
         public static void Label(Rect position, string text, GUIStyle style) => GUIState.Record("label", position, text);
@@ -204,7 +199,7 @@ namespace UnityEngine
                     if (e.keyCode == KeyCode.Backspace) { if (text.Length > 0) text = text.Substring(0, text.Length - 1); e.Use(); }
                     else if (e.character != '\0' && !char.IsControl(e.character))
                     {
-                        if (maxLength < 0 || text.Length < maxLength) text += e.character;
+                        text += e.character;
                         e.Use();
                     }
                     break;

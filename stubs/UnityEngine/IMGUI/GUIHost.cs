@@ -66,8 +66,8 @@ namespace UnityEngine
                 if (b == null) continue;
                 if (b.useGUILayout) Run(b, onGUI, new Event { type = EventType.Layout, screenMouse = e.screenMouse });
                 Run(b, onGUI, e);
-                if (repaint && GUIState.keyboardControl != 0 && GUIState.names.TryGetValue(GUIState.keyboardControl, out string name))
-                    GUIScreen.focused = name;
+                string name = repaint ? GUI.GetNameOfFocusedControl() : "";
+                if (name.Length > 0) GUIScreen.focused = name;
             }
         }
 

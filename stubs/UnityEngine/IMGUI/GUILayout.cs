@@ -33,7 +33,7 @@ namespace UnityEngine
             {
                 maxW = style.ContentWidth(content);
                 minW = style.wordWrap ? Mathf.Min(maxW, 32f) : maxW;
-                stretchW = style.stretchWidth ? 1f : 0f;
+                stretchW = 1f;
             }
             minH = maxH = style.fixedHeight > 0f ? style.fixedHeight : style.ContentHeight(content, maxW);
             ApplyOptions();
@@ -346,8 +346,8 @@ namespace UnityEngine
 
         public static void Space(float pixels)
         {
-            bool v = Event.current.type == EventType.Layout && GUILayoutUtility.TopIsVertical;
-            GUILayoutUtility.DoRect(LEntry.Fixed(v ? 0f : pixels, v ? pixels : 0f, 0f, 0f, null));
+            bool v = GUILayoutUtility.TopIsVertical;
+            GUILayoutUtility.GetRect(v ? 0f : pixels, v ? pixels : 0f);
         }
 
         public static void FlexibleSpace()

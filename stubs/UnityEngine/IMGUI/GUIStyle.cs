@@ -36,7 +36,6 @@ namespace UnityEngine
         public TextAnchor alignment;
         public TextClipping clipping;
         public bool wordWrap;
-        internal bool stretchWidth = true;
         public float fixedWidth, fixedHeight;
         public RectOffset margin = new RectOffset(), padding = new RectOffset(), border = new RectOffset(), overflow = new RectOffset();
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState(),
@@ -46,7 +45,7 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            clipping = other.clipping; wordWrap = other.wordWrap; stretchWidth = other.stretchWidth;
+            clipping = other.clipping; wordWrap = other.wordWrap;
             fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
             margin = other.margin.Copy(); padding = other.padding.Copy(); border = other.border.Copy(); overflow = other.overflow.Copy();
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();

@@ -78,9 +78,6 @@ namespace UnityEngine.Rendering
             int argsOffset, MaterialPropertyBlock properties) =>
             Add(nameof(DrawMeshInstancedIndirect), properties, mesh, submeshIndex, material, shaderPass, bufferWithArgs, argsOffset);
 
-        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) =>
-            Add(nameof(DispatchCompute), null, computeShader, kernelIndex, threadGroupsX, threadGroupsY, threadGroupsZ);
-
         public override string ToString() =>
             "CommandBuffer '" + name + "' (" + _commands.Count + ")" + string.Concat(_commands.Select(c => "\n  " + c));
     }
