@@ -153,7 +153,7 @@ public sealed class Host : ILogListener
             case "board-drag": Drag(0, new Vector2(F(words[0]), F(words[1])), new Vector2(F(words[2]), F(words[3]))); return true;
             case "scroll": HostInput.Scroll(F(rest)); break;
             case "tile": GameHost.PlaceTile(F(words[0]), F(words[1])); break;
-            case "creature": GameHost.PlaceCreature(F(words[0]), F(words[1])); break;
+            case "creature": GameHost.PlaceCreature(F(words[0]), F(words[1]), words.Length > 2 && words[2] == "skinned"); break;
             case "move-creature": GameHost.MoveCreature(int.Parse(words[0]), F(words[1]), F(words[2])); break;
             case "screen": Print(GUIScreen.Print()); return true;
             case "lights": PrintLights(); return true;

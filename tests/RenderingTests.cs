@@ -258,6 +258,35 @@ public class RenderingTests
         Expect(At(1f));
     }
 
+    // Catches a skinned miniature baked with its scale and then scaled again by its world matrix.
+    [Fact]
+    public void RenderingMiniatureCastersDrawSkinnedAtTheirOwnSize()
+    {
+        Board();
+        var light = Point(0f, 0f, 3f);
+        var minis = new MiniatureCasters();
+        GameHost.PlaceCreature(1f, 0f, skinned: true);
+        minis.Update(new[] { light }, _ => { }, Time.unscaledTimeAsDouble, 1.0 / 30.0);
+        var faces = Enumerable.Range(0, 6).Select(_ => new CommandBuffer()).ToArray();
+        minis.Record(faces, light, light.Position, 63, MiniMaterial);
+        var draw = faces[0].Commands.Single(c => c.Name == "DrawMesh");
+        Bounds local = ((Mesh)draw.Args[0]).bounds;
+        var m = (Matrix4x4)draw.Args[1];
+        Near(0.6f, local.size.x * m.m00);
+        Near(1f, local.size.y * m.m11);
+    }
+
+    // Catches the direct (Direct3D 11) path executing a missing board face, which the camera path skips.
+    [Fact]
+    public void RenderingDirectFacesSkipMissingBoardFaces()
+    {
+        Board();
+        DeviceHost.D3D11 = true;
+        var faces = Enumerable.Range(0, 6).Select(face => face == 2 ? null : new CommandBuffer()).ToArray();
+        new CubemapFaceCommands().Render(Camera.main, Vector3.zero, 3f, Target(), null, null, null, 0, 63, faces, null, Point(0f, 0f), null, null, null);
+        Assert.Equal(5, RenderRecord.Passes.Count(p => p.Kind == "ExecuteCommandBuffer"));
+    }
+
     static RenderTexture Target()
     {
         var t = new RenderTexture(256, 256, 24, GraphicsFormat.R32_SFloat, 0) { dimension = TextureDimension.Cube };

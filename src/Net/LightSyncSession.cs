@@ -256,8 +256,9 @@ internal sealed class LightSyncSession
             else requests_.Clear();
             publish_ = false;
             outbound_ = BuildSnapshot();
-            // If the snapshot cannot be built, sending waits 5 seconds before trying again.
-            if (outbound_ == null) { nextSend_ = now + 5f; return; }
+            // If the snapshot cannot be built, the broadcast or the requester is requeued and
+            // sending waits 5 seconds before trying again.
+            if (outbound_ == null) { if (target == 0) publish_ = true; else requests_.Add(target); nextSend_ = now + 5f; return; }
             target_ = target;
             chunk_ = 0;
         }

@@ -310,7 +310,7 @@ namespace TSDynamicLights.Rendering
                     renderViewMatrix.SetRow(2, ViewRow(Back[face], eye));
                     GL.modelview = renderViewMatrix;
                     GL.LoadProjectionMatrix(proj);
-                    if (boardFaces != null)
+                    if (boardFaces != null && boardFaces[face] != null)
                         Graphics.ExecuteCommandBuffer(boardFaces[face]);
                     // The floor is drawn only on faces that are also in floorFaceMask.
                     if (hasFloor && (floorFaceMask & bit) != 0)

@@ -311,8 +311,8 @@ namespace TSDynamicLights.Rendering
                     Mesh mesh;
                     if (renderer is SkinnedMeshRenderer skinned)
                     {
-                        // Baked at the current skeletal pose and drawn through the renderer's
-                        // localToWorldMatrix, as the visual draw is.
+                        // Baked at the current skeletal pose without the transform's scale and drawn
+                        // through the renderer's localToWorldMatrix, as the visual draw is.
                         if (!caster.Baked.TryGetValue(skinned, out (Mesh result, int frame) cache))
                         {
                             // On first use this creates a mesh owned by the caster, which
@@ -331,7 +331,7 @@ namespace TSDynamicLights.Rendering
                         // or faces record it.
                         if (cache.frame != UnityEngine.Time.frameCount)
                         {
-                            skinned.BakeMesh(mesh, true);
+                            skinned.BakeMesh(mesh, false);
                             caster.Baked[skinned] = (mesh, UnityEngine.Time.frameCount);
                         }
                     }

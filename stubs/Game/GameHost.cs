@@ -125,8 +125,9 @@ public static class GameHost
         board.Present(zone, _tileMesh);
     }
 
-    // A miniature (a 0.6x1x0.6 cube on the ground) at (x, z) in the board scene; returns its index.
-    public static int PlaceCreature(float x, float z)
+    // A miniature (a 0.6x1x0.6 cube on the ground) at (x, z) in the board scene, drawn by a mesh renderer or a skinned
+    // one; returns its index.
+    public static int PlaceCreature(float x, float z, bool skinned = false)
     {
         if (!BoardSessionManager.InBoard) throw new InvalidOperationException("No board is open.");
         var root = new GameObject("Creature " + CreaturePresenter.All.Count);
@@ -137,7 +138,15 @@ public static class GameHost
         body.transform.localPosition = new Vector3(0f, 0.5f, 0f);
         body.transform.localScale = new Vector3(0.6f, 1f, 0.6f);
         var morph = body.AddComponent<CreatureMorph>();
-        morph.Renderers = new Renderer[] { body.GetComponent<MeshRenderer>() };
+        Renderer renderer = body.GetComponent<MeshRenderer>();
+        if (skinned)
+        {
+            renderer.enabled = false;
+            var skin = body.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = body.GetComponent<MeshFilter>().sharedMesh;
+            renderer = skin;
+        }
+        morph.Renderers = new[] { renderer };
         var asset = root.AddComponent<CreatureBoardAsset>();
         asset.Morph = morph;
         return CreaturePresenter.All.IndexOf(asset);

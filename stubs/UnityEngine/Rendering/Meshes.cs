@@ -48,6 +48,8 @@ namespace UnityEngine
             var b = new Bounds(); b.SetMinMax(min, max); bounds = b;
         }
 
+        internal void Scale(Vector3 s) => vertices = Array.ConvertAll(_vertices, v => new Vector3(v.x * s.x, v.y * s.y, v.z * s.z));
+
         internal void CopyFrom(Mesh source)
         {
             _vertices = source._vertices; bounds = source.bounds;
@@ -113,10 +115,14 @@ namespace UnityEngine
         // Meshes here have no blend shapes.
         public float GetBlendShapeWeight(int index) => 0f;
 
-        // No skinning is computed: the baked mesh is the shared mesh's geometry at its current pose.
+        // No skinning is computed: the baked mesh is the shared mesh's geometry at its current pose. With useScale the
+        // transform's world scale is baked into the vertices; without it they keep scale one.
         public void BakeMesh(Mesh mesh, bool useScale)
         {
-            if (sharedMesh != null) mesh.CopyFrom(sharedMesh);
+            if (sharedMesh == null) return;
+            mesh.CopyFrom(sharedMesh);
+            Matrix4x4 m = localToWorldMatrix;
+            if (useScale) mesh.Scale(new Vector3(new Vector3(m.m00, m.m10, m.m20).magnitude, new Vector3(m.m01, m.m11, m.m21).magnitude, new Vector3(m.m02, m.m12, m.m22).magnitude));
         }
     }
 }
