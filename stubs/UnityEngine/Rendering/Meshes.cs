@@ -121,8 +121,9 @@ namespace UnityEngine
         {
             if (sharedMesh == null) return;
             mesh.CopyFrom(sharedMesh);
+            if (!useScale) return;
             Matrix4x4 m = localToWorldMatrix;
-            if (useScale) mesh.Scale(new Vector3(new Vector3(m.m00, m.m10, m.m20).magnitude, new Vector3(m.m01, m.m11, m.m21).magnitude, new Vector3(m.m02, m.m12, m.m22).magnitude));
+            mesh.Scale(new Vector3(new Vector3(m.m00, m.m10, m.m20).magnitude, new Vector3(m.m01, m.m11, m.m21).magnitude, new Vector3(m.m02, m.m12, m.m22).magnitude));
         }
     }
 }
