@@ -1313,7 +1313,7 @@ namespace TSDynamicLights
             // whatever the event type. That keeps the Layout and Repaint passes consistent.
             GUILayout.BeginHorizontal();
             GUILayout.Label(label, _labelStyle, OptSliderLabel);
-            Rect valueRect = GUILayoutUtility.GetLastRect();
+            Rect labelRect = GUILayoutUtility.GetLastRect();
 
             Rect rect = GUILayoutUtility.GetRect(SliderMeasureContent, _sliderStyle);
 
@@ -1346,7 +1346,7 @@ namespace TSDynamicLights
             // the same frame.
             string valueText = FormatCached(slot, reset ? defaultValue : sliderValue, fmt);
             GUILayout.Label(valueText, _valueStyle, OptSliderValue);
-            Rect valueReset = GUILayoutUtility.GetLastRect();
+            Rect valueRect = GUILayoutUtility.GetLastRect();
             GUILayout.EndHorizontal();
 
             // A right-click on the label or the value text also resets. The row rect spans from
@@ -1354,8 +1354,8 @@ namespace TSDynamicLights
             // track heights.
             if (!reset && ev.type == EventType.MouseDown && ev.button == 1)
             {
-                float rowTop = Mathf.Min(valueRect.yMin, rect.yMin), rowBottom = Mathf.Max(valueRect.yMax, rect.yMax);
-                Rect row = new Rect(valueRect.xMin, rowTop, valueReset.xMax - valueRect.xMin, rowBottom - rowTop);
+                float rowTop = Mathf.Min(labelRect.yMin, rect.yMin), rowBottom = Mathf.Max(labelRect.yMax, rect.yMax);
+                Rect row = new Rect(labelRect.xMin, rowTop, valueRect.xMax - labelRect.xMin, rowBottom - rowTop);
                 if (row.Contains(ev.mousePosition)) { ev.Use(); reset = true; }
             }
             // A reset reports a change only when the value was not already at its default.

@@ -25,13 +25,13 @@ namespace TSDynamicLights
         private static ConfigEntry<KeyCode> _menuKey;
         private static Func<bool> _suppressEscape;
         private readonly Harmony _harmony = new Harmony("com.dalritra.talespire.dynamiclights.input");
-        private MethodInfo _gameHandler;
+        private MethodInfo _deleteHandler;
         private MethodInfo _escapeHandler;
 
         /// <summary>
         /// Reflects only the Delete hook; the Escape hook may be absent either way.
         /// </summary>
-        public bool Ready => _gameHandler != null;
+        public bool Ready => _deleteHandler != null;
 
         public MenuDeleteBinding(ConfigEntry<KeyCode> menuKey, Func<bool> suppressEscape, ManualLogSource log)
         {
@@ -43,7 +43,7 @@ namespace TSDynamicLights
                     new[] { typeof(InputAction.CallbackContext) });
                 if (method == null) throw new MissingMethodException("TaleSpire's board input handler was not found.");
                 _harmony.Patch(method, prefix: new HarmonyMethod(typeof(MenuDeleteBinding), nameof(AllowGameAction)));
-                _gameHandler = method;
+                _deleteHandler = method;
             }
             catch (Exception ex)
             {
@@ -99,7 +99,7 @@ namespace TSDynamicLights
         {
             _menuKey = null;
             _suppressEscape = null;
-            if (_gameHandler != null) _harmony.Unpatch(_gameHandler, HarmonyPatchType.Prefix, _harmony.Id);
+            if (_deleteHandler != null) _harmony.Unpatch(_deleteHandler, HarmonyPatchType.Prefix, _harmony.Id);
             if (_escapeHandler != null) _harmony.Unpatch(_escapeHandler, HarmonyPatchType.Prefix, _harmony.Id);
         }
     }

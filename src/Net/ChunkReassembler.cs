@@ -87,12 +87,12 @@ namespace TSDynamicLights.Net
                 return false;
 
             var key = new TransferKey(senderActorId, transferId);
-            if (!_pending.TryGetValue(key, out var pt))
+            if (!_pending.TryGetValue(key, out var transfer))
             {
                 // Eviction runs before the new entry is added, so a sender never holds more than
                 // MaxPendingPerSender entries.
                 EnforcePerSenderLimit(senderActorId);
-                pt = new PendingTransfer
+                transfer = new PendingTransfer
                 {
                     MessageType = messageType,
                     Flags = flags,
@@ -102,22 +102,22 @@ namespace TSDynamicLights.Net
                     TotalBytes = 0,
                     LastUpdatedUtcMs = nowUtcMs
                 };
-                _pending[key] = pt;
+                _pending[key] = transfer;
             }
             else
             {
                 // Later chunks must repeat the type, flags and count of the first; a mismatch or a
                 // repeated index is rejected without refreshing the timestamp.
-                if (pt.MessageType != messageType || pt.Flags != flags || pt.ChunkCount != chunkCount)
+                if (transfer.MessageType != messageType || transfer.Flags != flags || transfer.ChunkCount != chunkCount)
                     return false;
-                if (pt.Chunks[chunkIndex] != null)
+                if (transfer.Chunks[chunkIndex] != null)
                     return false;
             }
 
             // The joined wire payload is capped at 131072 bytes and the whole transfer is dropped
             // on overflow; with 900-byte chunks, the 146th would raise the total from 130500 to
             // 131400.
-            if (pt.TotalBytes + payloadLen > 131072)
+            if (transfer.TotalBytes + payloadLen > 131072)
             {
                 _pending.Remove(key);
                 return false;
@@ -127,22 +127,22 @@ namespace TSDynamicLights.Net
             if (payloadLen > 0)
                 Buffer.BlockCopy(packet, 16, payloadSlice, 0, payloadLen);
 
-            pt.Chunks[chunkIndex] = payloadSlice;
-            pt.ReceivedCount++;
-            pt.TotalBytes += payloadLen;
-            pt.LastUpdatedUtcMs = nowUtcMs;
+            transfer.Chunks[chunkIndex] = payloadSlice;
+            transfer.ReceivedCount++;
+            transfer.TotalBytes += payloadLen;
+            transfer.LastUpdatedUtcMs = nowUtcMs;
 
-            if (pt.ReceivedCount < pt.ChunkCount)
+            if (transfer.ReceivedCount < transfer.ChunkCount)
                 return false;
 
             // The entry is removed before joining, so the transfer is gone whether or not building
             // the message then succeeds.
             _pending.Remove(key);
-            var combined = new byte[pt.TotalBytes];
+            var combined = new byte[transfer.TotalBytes];
             int dest = 0;
-            for (int i = 0; i < pt.ChunkCount; i++)
+            for (int i = 0; i < transfer.ChunkCount; i++)
             {
-                var part = pt.Chunks[i];
+                var part = transfer.Chunks[i];
                 if (part == null)
                     return false;
                 if (part.Length == 0)
@@ -151,7 +151,7 @@ namespace TSDynamicLights.Net
                 dest += part.Length;
             }
 
-            return TryBuildCompleted(pt.MessageType, pt.Flags, senderActorId, transferId, combined, out completed);
+            return TryBuildCompleted(transfer.MessageType, transfer.Flags, senderActorId, transferId, combined, out completed);
         }
 
         private static bool TryBuildCompleted(byte messageType, byte flags, int senderActorId, uint transferId,

@@ -161,14 +161,14 @@ internal sealed class LightPhotonSync : IDisposable
                 var map = BoardSessionManager.PhotonIdToClientGuid;
                 var modeMap = BoardSessionManager.ClientsModes;
                 var players = PhotonNetwork.otherPlayers;
-                ClientGuid hash = default;
+                ClientGuid clientGuid = default;
                 ClientMode mode = default;
                 if (players != null)
                     foreach (var player in players)
                     {
                         if (player == null || player.IsInactive || player.ID <= 0) continue;
                         roomActors_.Add(player.ID);
-                        if (map != null && map.TryGetValue(player.ID, ref hash) && modeMap != null && modeMap.TryGetValue(hash, ref mode) && mode == ClientMode.GM) gmActors_.Add(player.ID);
+                        if (map != null && map.TryGetValue(player.ID, ref clientGuid) && modeMap != null && modeMap.TryGetValue(clientGuid, ref mode) && mode == ClientMode.GM) gmActors_.Add(player.ID);
                     }
                 session_.SetRoom(board, localActor, gmMode, gmActors_, roomActors_);
             }

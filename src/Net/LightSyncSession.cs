@@ -309,9 +309,9 @@ internal sealed class LightSyncSession
         int lowestRemote = GetLowestRemoteGm(localActor_);
         if (!localGm_ && confirmedRemotePublisher_ > 0 && lowestRemote > 0 && lowestRemote < confirmedRemotePublisher_) return lowestRemote;
         if (confirmedRemotePublisher_ > 0 && gmActors_.Contains(confirmedRemotePublisher_)) return confirmedRemotePublisher_;
-        int remote = -1, count2 = 0;
-        foreach (int actor in gmActors_) if (actor != localActor_) { remote = actor; count2++; }
-        return count2 == 0 ? -1 : count2 == 1 ? remote : 0;
+        int remote = -1, remoteCount = 0;
+        foreach (int actor in gmActors_) if (actor != localActor_) { remote = actor; remoteCount++; }
+        return remoteCount == 0 ? -1 : remoteCount == 1 ? remote : 0;
     }
 
     private List<byte[]>? BuildSnapshot()

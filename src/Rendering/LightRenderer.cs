@@ -144,25 +144,25 @@ namespace TSDynamicLights.Rendering
 
             for (int i = 0; i < lights.Count; i++)
             {
-                var le = lights[i];
+                var light = lights[i];
                 // Lights outside the frustum or past lightDistance are skipped.
-                if (!LightVolume.TryVisibleBounds(le, eye, _planes, lightDistance,
+                if (!LightVolume.TryVisibleBounds(light, eye, _planes, lightDistance,
                     out var worldBounds, out float distance))
                     continue;
                 // Lights without a viewport rect are skipped too; point lights are flagged to
                 // TryViewportBounds.
                 if (!LightVolume.TryViewportBounds(view, proj, viewProj, near, orthographic,
-                    worldBounds, le.Kind == LightKind.Point, out var rainbow))
+                    worldBounds, light.Kind == LightKind.Point, out var viewportRect))
                     continue;
                 float lightWeight = LightVolume.LodWeight(distance, lightDistance, 12f);
                 // Lights with ShadowMode.Off get shadow weight 0, so they are never candidates and
                 // never sample a map.
-                float shadowWeight = le.Shadows == ShadowMode.Off
+                float shadowWeight = light.Shadows == ShadowMode.Off
                     ? 0f
                     : LightVolume.LodWeight(distance, shadowDistance, 8f);
-                _prepared.Add(new PreparedLight(le, rainbow, lightWeight, shadowWeight));
+                _prepared.Add(new PreparedLight(light, viewportRect, lightWeight, shadowWeight));
                 if (collectShadows && shadowWeight > 0f)
-                    _selectedShadows.Add(new ShadowCandidate(le, rainbow));
+                    _selectedShadows.Add(new ShadowCandidate(light, viewportRect));
             }
         }
 
@@ -277,27 +277,27 @@ namespace TSDynamicLights.Rendering
             for (int i = 0; i < _visible.Count; i++)
             {
                 var shown = _visible[i];
-                var le = shown.Light;
-                var point = le.Position;
-                var direction = le.Direction;
+                var light = shown.Light;
+                var point = light.Position;
+                var direction = light.Direction;
                 // Colour is converted to linear in a linear colour space, and intensity is scaled
                 // by the distance fade.
-                var color = linear ? le.Color.linear : le.Color;
-                float intensity = le.Intensity * shown.LightWeight;
-                bool torch = le.IsTorch;
+                var color = linear ? light.Color.linear : light.Color;
+                float intensity = light.Intensity * shown.LightWeight;
+                bool torch = light.IsTorch;
                 // Torches get a flickered position, colour and gain every frame from TorchFlicker,
                 // driven by unscaled time.
                 if (torch)
                 {
-                    TorchFlicker.Sample(le, time, color, linear,
+                    TorchFlicker.Sample(light, time, color, linear,
                         out Vector3 offset, out color, out float gain);
                     point += offset;
                     intensity *= gain;
                 }
                 // Spot lights pass the cosine of half their angle, so 60 degrees gives cos 30 =
                 // 0.866; all others pass -2, a value no cosine takes.
-                float spot = le.Kind == LightKind.Spot
-                    ? Mathf.Cos(le.Angle * 0.5f * Mathf.Deg2Rad) : -2f;
+                float spot = light.Kind == LightKind.Spot
+                    ? Mathf.Cos(light.Angle * 0.5f * Mathf.Deg2Rad) : -2f;
                 var map = shown.Map;
                 var miniatureMap = shown.MiniatureMap;
                 int miniatureFaceMask = miniatureMap != null ? shown.MiniatureFaceMask : 0;
@@ -307,12 +307,12 @@ namespace TSDynamicLights.Rendering
 
                 _properties.Clear();
                 _properties.SetVector(RectId, shown.Rect);
-                _properties.SetVector(PositionId, new Vector4(point.x, point.y, point.z, le.Range));
+                _properties.SetVector(PositionId, new Vector4(point.x, point.y, point.z, light.Range));
                 _properties.SetVector(DirectionId, new Vector4(direction.x, direction.y, direction.z, spot));
                 _properties.SetVector(ColorId, new Vector4(color.r, color.g, color.b, intensity));
                 // The shadow mode is sent as Off whenever no map exists, and w carries 1 minus the
                 // shadow fade.
-                _properties.SetVector(ShadowId, new Vector4((float)(map == null ? ShadowMode.Off : le.Shadows), texelSize, le.EmitterRadius, 1f - shown.ShadowWeight));
+                _properties.SetVector(ShadowId, new Vector4((float)(map == null ? ShadowMode.Off : light.Shadows), texelSize, light.EmitterRadius, 1f - shown.ShadowWeight));
                 // x is two texels of the miniature map, y the face mask and z its width, with
                 // neutral values when there is no map.
                 _properties.SetVector(MiniatureShadowId, new Vector4(miniatureMap != null ? 2f / miniatureMap.width : 0f, miniatureFaceMask, miniatureMap != null ? miniatureMap.width : 1f, 0f));

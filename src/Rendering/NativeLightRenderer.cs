@@ -61,7 +61,7 @@ namespace TSDynamicLights.Rendering
             // least 4 beyond it. Providers giving 100 and 50 yield shadows to 100 and lights to
             // 104.
             float shadowDistance = UnityEngine.Mathf.Clamp(_shadowDistanceProvider(), 4f, 256f);
-            float distance =
+            float lightDistance =
                 UnityEngine.Mathf.Max(UnityEngine.Mathf.Clamp(_lightDistanceProvider(), 8f, 512f),
                     shadowDistance + 4f);
             Visible = Shadowed = 0;
@@ -86,7 +86,7 @@ namespace TSDynamicLights.Rendering
                 // is only disabled.
                 _seen.Add(entry);
                 _instances.TryGetValue(entry, out UnityEngine.Light instance);
-                if (!LightVolume.TryVisibleBounds(entry, eye, _planes, distance,
+                if (!LightVolume.TryVisibleBounds(entry, eye, _planes, lightDistance,
                     out UnityEngine.Bounds bounds, out float visibleDistance))
                 {
                     if (instance != null && instance.enabled)
@@ -94,7 +94,7 @@ namespace TSDynamicLights.Rendering
                     continue;
                 }
 
-                float intensity = entry.Intensity * LightVolume.LodWeight(visibleDistance, distance, 12f);
+                float intensity = entry.Intensity * LightVolume.LodWeight(visibleDistance, lightDistance, 12f);
                 // Intensity fades against the light distance and shadows against the shorter
                 // shadow distance; shadows are off when the engine disables them or the entry's
                 // mode is Off.

@@ -455,7 +455,7 @@ namespace TSDynamicLights.Rendering
             // Saved here and restored in the finally block, so the visible frame keeps its shadow
             // distance even if capture throws.
             float previousShadowDistance = builtinFallback ? QualitySettings.shadowDistance : 0.0f;
-            int capturedPixels;
+            int miniatureFaces;
             try
             {
                 // The board-batch static is a global. Disable only the fallback
@@ -463,7 +463,7 @@ namespace TSDynamicLights.Rendering
                 if (wasShadowBatchEnabled)
                     SharedBatchRenderer.SetBatchShadowRenderingState(false);
                 if (builtinFallback) QualitySettings.shadowDistance = 0.0f;
-                capturedPixels = refreshBoard ? _capture.Capture(_board, _camera, light,
+                miniatureFaces = refreshBoard ? _capture.Capture(_board, _camera, light,
                     captureOrigin, facesToRender, slot.Cube,
                     GetSharedDepth(slot.SlotResolution),
                     _occluder, _occluderPass, _floor, _floorMaterial, _floorPass,
@@ -474,7 +474,7 @@ namespace TSDynamicLights.Rendering
                 // the capture's result. A full capture replaces the mask with the capture's
                 // result.
                 slot.PopulatedMiniatureFaces = !refreshBoard || refreshOnlyDirtyBoard ?
-                    slot.PopulatedMiniatureFaces & ~facesToRender | capturedPixels : capturedPixels;
+                    slot.PopulatedMiniatureFaces & ~facesToRender | miniatureFaces : miniatureFaces;
             }
             finally
             {
@@ -816,8 +816,8 @@ namespace TSDynamicLights.Rendering
                 return true;
 
             // Miniature cubes are capped at 512. Example: 1024 gives 512, while 256 stays 256.
-            int minimumResolution = Mathf.Min(resolution, 512);
-            if (slot.MiniatureCube != null && slot.MiniatureCube.width != minimumResolution)
+            int miniatureResolution = Mathf.Min(resolution, 512);
+            if (slot.MiniatureCube != null && slot.MiniatureCube.width != miniatureResolution)
             {
                 slot.MiniatureCube.Release();
                 UnityEngine.Object.Destroy(slot.MiniatureCube);
