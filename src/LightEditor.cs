@@ -1622,11 +1622,10 @@ namespace TSDynamicLights
             // The eight outer pixels take the border colour and the centre pixel takes the fill.
             // Point filtering keeps the one-pixel edge sharp when stretched.
             var t = new Texture2D(3, 3, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.HideAndDontSave };
-            var c = t;
             for (int y = 0; y < 3; y++)
                 for (int x = 0; x < 3; x++)
-                    c.SetPixel(x, y, x == 1 && y == 1 ? fill : border);
-            c.Apply(false, true);
+                    t.SetPixel(x, y, x == 1 && y == 1 ? fill : border);
+            t.Apply(false, true);
             return t;
         }
 
@@ -1638,7 +1637,6 @@ namespace TSDynamicLights
             // The track is four columns wide and 14 rows tall: rows 5 and 8 are border, rows 6 and
             // 7 are the dark centre, and all other rows are transparent. The pattern is symmetric
             // top to bottom, so Unity's bottom-up texture rows need no flipping.
-            var c = t;
             Color32 clear = new Color32(0, 0, 0, 0);
             Color32 border = new Color32(52, 68, 90, 255);
             Color32 center = new Color32(15, 20, 28, 255);
@@ -1647,9 +1645,9 @@ namespace TSDynamicLights
                 // Each row is a single colour, so the texture stretches horizontally without
                 // changing.
                 Color32 rowColor = (y == 5 || y == 8) ? border : (y == 6 || y == 7) ? center : clear;
-                for (int x = 0; x < 4; x++) c.SetPixel(x, y, rowColor);
+                for (int x = 0; x < 4; x++) t.SetPixel(x, y, rowColor);
             }
-            c.Apply(false, true);
+            t.Apply(false, true);
             return t;
         }
 
@@ -1661,7 +1659,6 @@ namespace TSDynamicLights
             // 0.65 or below it is fill. Bilinear filtering softens the stair-stepped edge.
             int w = 12, h = 14;
             var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.HideAndDontSave };
-            var c = t;
             Color32 clear = new Color32(0, 0, 0, 0);
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
@@ -1669,11 +1666,11 @@ namespace TSDynamicLights
                     float dx = (x - 5.5f) / 4.8f;
                     float dy = (y - 6.5f) / 5.4f;
                     float dist = dx * dx + dy * dy;
-                    if (dist > 1f) { c.SetPixel(x, y, clear); continue; }
-                    if (dist > 0.65f) { c.SetPixel(x, y, rim); continue; }
-                    c.SetPixel(x, y, fill);
+                    if (dist > 1f) { t.SetPixel(x, y, clear); continue; }
+                    if (dist > 0.65f) { t.SetPixel(x, y, rim); continue; }
+                    t.SetPixel(x, y, fill);
                 }
-            c.Apply(false, true);
+            t.Apply(false, true);
             return t;
         }
 

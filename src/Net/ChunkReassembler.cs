@@ -83,7 +83,7 @@ namespace TSDynamicLights.Net
             }
 
             // The index must lie below the count, e.g. a count of 4 accepts indexes 0 to 3.
-            if (chunkCount == 0 || (uint)chunkIndex >= chunkCount)
+            if (chunkCount == 0 || chunkIndex >= chunkCount)
                 return false;
 
             var key = new TransferKey(senderActorId, transferId);

@@ -179,8 +179,7 @@ namespace TSDynamicLights.Rendering
             {
                 // In the reset path the cache still receives an update with an empty selection,
                 // and the buffer is detached from any camera.
-                bool wasAttached = _attached != null;
-                if (wasAttached)
+                if (_attached != null)
                     _commands.Clear();
                 _prepared.Clear();
                 _visible.Clear();
@@ -205,9 +204,7 @@ namespace TSDynamicLights.Rendering
         {
             // Nothing is built for cameras other than the attached one, or before Render has
             // supplied its inputs.
-            var frustumLights = _lights;
-            var frustumShadows = _shadows;
-            if (camera != _attached || frustumLights == null || frustumShadows == null)
+            if (camera != _attached || _lights == null || _shadows == null)
                 return;
 
             // The buffer is rebuilt each time so draws from earlier frames don't accumulate.
@@ -223,7 +220,7 @@ namespace TSDynamicLights.Rendering
             // shadow selection made in Render.
             if (_preparedFrame != Time.frameCount
                 || currentView != _preparedView || currentProj != _preparedProj)
-                CollectVisible(camera, frustumLights, collectShadows: false);
+                CollectVisible(camera, _lights, collectShadows: false);
 
             for (int i = 0; i < _prepared.Count; i++)
             {
@@ -234,7 +231,7 @@ namespace TSDynamicLights.Rendering
                 // Map is asked only for lights with a shadow fade; a null result draws the light
                 // unshadowed.
                 var shadowTexture = prepared.ShadowWeight > 0f
-                    ? frustumShadows.Map(prepared.Light, out shadowOrigin, out shadowMap, out receiverFaces)
+                    ? _shadows.Map(prepared.Light, out shadowOrigin, out shadowMap, out receiverFaces)
                     : null;
                 if (shadowTexture != null)
                 {
@@ -250,7 +247,7 @@ namespace TSDynamicLights.Rendering
             if (_visible.Count == 0)
                 return;
 
-            bool receivingMiniatures = frustumShadows.Miniatures.CollectReceivers(_planes, _receiverLights);
+            bool receivingMiniatures = _shadows.Miniatures.CollectReceivers(_planes, _receiverLights);
             _commands.SetGlobalFloat(ReceiverMaskActiveId, receivingMiniatures ? 1f : 0f);
             if (receivingMiniatures)
             {
@@ -262,7 +259,7 @@ namespace TSDynamicLights.Rendering
                 _commands.SetRenderTarget(ReceiverMaskId);
                 _commands.ClearRenderTarget(false, true, Color.clear);
                 _commands.SetGlobalVector(ReceiverSizeId, new Vector4(1f / width, 1f / height, 0f, 0f));
-                frustumShadows.Miniatures.RecordReceivers(_commands, _material);
+                _shadows.Miniatures.RecordReceivers(_commands, _material);
             }
             _commands.SetRenderTarget(BuiltinRenderTextureType.CameraTarget);
             var cameraToWorld = camera.cameraToWorldMatrix;

@@ -203,8 +203,8 @@ namespace TSDynamicLights.Rendering
                     caster.Poses.Add((renderer, matrix));
                     changed = true;
                 }
-                else if (caster.Poses[poseCount].Item1 != renderer
-                    || !Near(matrix, caster.Poses[poseCount].Item2))
+                else if (caster.Poses[poseCount].renderer != renderer
+                    || !Near(matrix, caster.Poses[poseCount].matrix))
                 {
                     caster.Poses[poseCount] = (renderer, matrix);
                     changed = true;

@@ -334,8 +334,7 @@ namespace TSDynamicLights.Rendering
                         {
                             // Allocation for the second slot can fail on its own, and that only
                             // sets the second slot's retry wait.
-                            bool dynamicBoardCubeReady = TryEnsureBoardCube(dynamicTarget, now);
-                            if (dynamicBoardCubeReady)
+                            if (TryEnsureBoardCube(dynamicTarget, now))
                                 ExecuteSlotCapture(dynamicTarget, now,
                                     dynamicRefreshBoard, dynamicFaces, miniatureMaterial);
                         }
@@ -448,8 +447,7 @@ namespace TSDynamicLights.Rendering
             bool wasShadowBatchEnabled;
             if (builtinFallback)
             {
-                object stateValue = BatchShadows == null ? null : BatchShadows.GetValue(null);
-                wasShadowBatchEnabled = stateValue is bool && (bool)stateValue;
+                wasShadowBatchEnabled = BatchShadows?.GetValue(null) is true;
             }
             else wasShadowBatchEnabled = false;
             // Saved here and restored in the finally block, so the visible frame keeps its shadow
