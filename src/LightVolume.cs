@@ -107,7 +107,7 @@ namespace TSDynamicLights
             // Reach of each face frustum: the range plus the torch sway margin for torches, or a
             // small margin for other lights.
             float distance = light.Range + (light.IsTorch ? TorchFlicker.MotionRadius + 0.17f : 0.06f);
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < FaceAxes.Length; i++)
             {
                 int bit = 1 << i;
                 if ((baseFaces & bit) == 0) continue;

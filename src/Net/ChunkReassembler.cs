@@ -68,8 +68,8 @@ namespace TSDynamicLights.Net
 
             // The first 16 bytes are the header, so the payload starts at offset 16 and one chunk
             // may carry at most 900 payload bytes.
-            int payloadLen = packet.Length - 16;
-            if (payloadLen < 0 || payloadLen > 900)
+            int payloadLen = packet.Length - PacketFraming.HeaderSize;
+            if (payloadLen < 0 || payloadLen > PacketFraming.MaxChunkPayloadBytes)
                 return false;
 
             // A one-chunk message is built straight away and never enters the pending table.
@@ -77,7 +77,7 @@ namespace TSDynamicLights.Net
             {
                 var one = new byte[payloadLen];
                 if (payloadLen > 0)
-                    Buffer.BlockCopy(packet, 16, one, 0, payloadLen);
+                    Buffer.BlockCopy(packet, PacketFraming.HeaderSize, one, 0, payloadLen);
 
                 return TryBuildCompleted(messageType, flags, senderActorId, transferId, one, out completed);
             }
@@ -117,7 +117,7 @@ namespace TSDynamicLights.Net
             // The joined wire payload is capped at 131072 bytes and the whole transfer is dropped
             // on overflow; with 900-byte chunks, the 146th would raise the total from 130500 to
             // 131400.
-            if (transfer.TotalBytes + payloadLen > 131072)
+            if (transfer.TotalBytes + payloadLen > PacketFraming.MaxMessageBytes)
             {
                 _pending.Remove(key);
                 return false;
@@ -125,7 +125,7 @@ namespace TSDynamicLights.Net
 
             var payloadSlice = new byte[payloadLen];
             if (payloadLen > 0)
-                Buffer.BlockCopy(packet, 16, payloadSlice, 0, payloadLen);
+                Buffer.BlockCopy(packet, PacketFraming.HeaderSize, payloadSlice, 0, payloadLen);
 
             transfer.Chunks[chunkIndex] = payloadSlice;
             transfer.ReceivedCount++;
@@ -163,7 +163,7 @@ namespace TSDynamicLights.Net
             // inflate leaves completed null and returns false.
             if ((flags & (byte)PacketFlags.DeflateCompressed) != 0)
             {
-                if (!PacketFraming.TryDecompressDeflate(wirePayload, 1048576,
+                if (!PacketFraming.TryDecompressDeflate(wirePayload, PacketFraming.MaxDecompressedBytes,
                         out logical))
                     return false;
             }

@@ -129,7 +129,7 @@ internal sealed class LightPhotonSync : IDisposable
         {
             // Accepts only this event code from a real actor, carrying a byte array between a bare
             // 16-byte header and a header plus one 900-byte chunk.
-            if (code != EventCode || sender <= 0 || content is not byte[] data || data.Length < 16 || data.Length > 916) return;
+            if (code != EventCode || sender <= 0 || content is not byte[] data || data.Length < PacketFraming.HeaderSize || data.Length > PacketFraming.HeaderSize + PacketFraming.MaxChunkPayloadBytes) return;
             lock (inbox_)
             {
                 // At 256 queued packets the oldest one is dropped, which bounds memory if ticks

@@ -143,7 +143,7 @@ internal sealed class LightSyncSession
         {
             // A request is one unchunked 32-byte packet: a 16-byte header plus the board GUID. The
             // set merges repeat requests and holds at most 64 requesters.
-            if (IsPublisher && flags == 0 && count == 1 && packet.Length == 32 && new Guid(new ReadOnlySpan<byte>(packet, 16, 16)) == board_ && requests_.Count < 64) requests_.Add(sender);
+            if (IsPublisher && flags == 0 && count == 1 && packet.Length == 32 && new Guid(new ReadOnlySpan<byte>(packet, PacketFraming.HeaderSize, 16)) == board_ && requests_.Count < 64) requests_.Add(sender);
             return;
         }
         if (type != Snapshot || !gmActors_.Contains(sender)) return;
@@ -231,7 +231,7 @@ internal sealed class LightSyncSession
                 var target = GetRequestTarget();
                 // The 16-byte board payload always fits in one chunk. Target 0 broadcasts, and -1
                 // means there is no GM to ask.
-                if (target >= 0 && boardBytes_.Length == 16) send(target, PacketFraming.EncodeMessage(Request, boardBytes_, ++transfer_, 900)[0]);
+                if (target >= 0 && boardBytes_.Length == 16) send(target, PacketFraming.EncodeMessage(Request, boardBytes_, ++transfer_, PacketFraming.MaxChunkPayloadBytes)[0]);
             }
             return;
         }

@@ -49,7 +49,7 @@ internal static class PacketFraming
             if (compressed != null && compressed.Length < source.Length)
             {
                 toWrite = compressed;
-                flags |= 1;
+                flags |= (byte)PacketFlags.DeflateCompressed;
             }
         }
 
@@ -144,7 +144,7 @@ internal static class PacketFraming
         chunkCount = ReadUInt16Le(packet, 14);
         // Only flag bit 0 is defined, the count must be between 1 and 160, and the index must be
         // below the count.
-        if (flags > 0x01 || chunkCount < 1 || chunkCount > MaxChunksPerMessage || chunkIndex >= chunkCount)
+        if (flags > (byte)PacketFlags.DeflateCompressed || chunkCount < 1 || chunkCount > MaxChunksPerMessage || chunkIndex >= chunkCount)
             return false;
         return true;
     }

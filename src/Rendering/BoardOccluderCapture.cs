@@ -194,7 +194,7 @@ namespace TSDynamicLights.Rendering
             // one, across six face sections. For example, 300 declared instances with custom cull
             // need 1800 entries, which rounds up to 2048.
             int blocksPerInstance = _customCull ? 1 : 2;
-            EnsureTransforms(checked(blocksPerInstance * 6 * declared));
+            EnsureTransforms(checked(blocksPerInstance * CubemapFaceCommands.CubeFaceCount * declared));
             // Offsets and arguments depend on the per-mesh counts, so the layout is re-recorded
             // when the plan is dirty, when the catalog size differs or when any count changed.
             if (plan.LayoutDirty || plan.CountsChanged(_counts, total)) RecordLayout(plan, total, declared, occluder, occluderPass);

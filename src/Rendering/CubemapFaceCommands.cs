@@ -62,7 +62,7 @@ namespace TSDynamicLights.Rendering
         /// One buffer per face, cleared only for the requested faces before miniatures are
         /// recorded.
         /// </summary>
-        private readonly CommandBuffer[] _miniatures = new CommandBuffer[6];
+        private readonly CommandBuffer[] _miniatures = new CommandBuffer[CubeFaceCount];
 
         /// <summary>
         /// True when faces are rendered through the camera. False on Direct3D 11,
@@ -89,14 +89,14 @@ namespace TSDynamicLights.Rendering
             // bound for all six draws.
             properties.Clear();
             properties.SetBuffer(MasterTransforms, transforms);
-            for (int face = 0; face < 6; face++)
+            for (int face = 0; face < CubeFaceCount; face++)
             {
                 // Each face reads its own slice of the transform buffer; offset 10 with faceStride
                 // 4 gives face 3 the offset 22.
                 properties.SetInt(MeshOffset, offset + face * faceStride);
             // The argument offset is in bytes: 20 bytes hold five 32-bit indirect arguments, six
             // draws per renderer, so rendererIndex 2 and face 3 read at (2 * 6 + 3) * 20 = 300.
-            faces[face].DrawMeshInstancedIndirect(mesh, submesh, material, shaderPass, args, (rendererIndex * 6 + face) * 20, properties);
+            faces[face].DrawMeshInstancedIndirect(mesh, submesh, material, shaderPass, args, (rendererIndex * CubeFaceCount + face) * IndirectArgsStride, properties);
         }
         }
 
@@ -136,7 +136,7 @@ namespace TSDynamicLights.Rendering
             }
             else
             {
-                for (int face = 0; face < 6; face++)
+                for (int face = 0; face < CubeFaceCount; face++)
             {
                 int bit = 1 << face;
                 if ((faceMask & bit) == 0)
@@ -192,7 +192,7 @@ namespace TSDynamicLights.Rendering
                 return 0;
             // Only the requested faces are cleared, so the other faces keep their earlier
             // recordings.
-            for (int face = 0; face < 6; face++)
+            for (int face = 0; face < CubeFaceCount; face++)
                 if ((faceMask & 1 << face) != 0)
                     _miniatures[face].Clear();
             // Record reports which faces received casters; faces outside that mask are never
@@ -214,7 +214,7 @@ namespace TSDynamicLights.Rendering
             }
             else
             {
-                for (int face = 0; face < 6; face++)
+                for (int face = 0; face < CubeFaceCount; face++)
             {
                 int bit = 1 << face;
                 if ((miniatureFaceMask & bit) == 0)
@@ -288,7 +288,7 @@ namespace TSDynamicLights.Rendering
                 // and are undone in finally.
                 GL.invertCulling = true;
                 Shader.SetGlobalVector(CameraPosition, eye);
-                for (int face = 0; face < 6; face++)
+                for (int face = 0; face < CubeFaceCount; face++)
                 {
                     int bit = 1 << face;
                     if ((faceMask & bit) == 0)
@@ -349,7 +349,7 @@ namespace TSDynamicLights.Rendering
             {
                 GL.invertCulling = true;
                 Shader.SetGlobalVector(CameraPosition, eye);
-                for (int face = 0; face < 6; face++)
+                for (int face = 0; face < CubeFaceCount; face++)
                 {
                     int bit = 1 << face;
                     if ((faceMask & bit) == 0)

@@ -101,7 +101,7 @@ namespace TSDynamicLights.Rendering
             // All six faces get one identical texel, so the empty cubemap returns the same value
             // in every direction; Apply uploads it without mipmaps and drops the CPU copy.
             var off = new[] { new Color(1e6f, 0f, 0f, 0f) };
-            for (int f = 0; f < 6; f++) _emptyCube.SetPixels(off, (CubemapFace)f);
+            for (int f = 0; f < CubemapFaceCommands.CubeFaceCount; f++) _emptyCube.SetPixels(off, (CubemapFace)f);
             _emptyCube.Apply(false, true);
             _shadowDistanceProvider = shadowDistanceProvider;
             _lightDistanceProvider = lightDistanceProvider;

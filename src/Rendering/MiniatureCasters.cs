@@ -487,7 +487,7 @@ namespace TSDynamicLights.Rendering
             {
                 _origin = light.Position;
                 _bounds = LightVolume.Bounds(light, _origin);
-                float radius = light.IsTorch ? 0.11f : 0f;
+                float radius = light.IsTorch ? TorchFlicker.MotionRadius : 0f;
                 _bounds.Expand(2f * radius);
                 float coverage = light.Range + radius;
                 _rangeSquared = coverage * coverage;

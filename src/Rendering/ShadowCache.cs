@@ -960,7 +960,7 @@ namespace TSDynamicLights.Rendering
             if (_capture.UsesCustomCull && _lightingShader != null)
             {
                 _occluder = new Material(_lightingShader);
-                _occluderPass = 3;
+                _occluderPass = BoardOccluderCapture.PassBoardDepth;
                 _floorMaterial = _occluder;
                 _floorPass = 1;
             }
@@ -1033,7 +1033,7 @@ namespace TSDynamicLights.Rendering
                 try
                 {
                     Color clear = new Color(65536.0f * 3.0f + 1.0f, 0.0f, 0.0f, 0.0f);
-                    for (int face = 0; face < 6; face++)
+                    for (int face = 0; face < CubemapFaceCommands.CubeFaceCount; face++)
                     {
                         Graphics.SetRenderTarget(texture, 0, (CubemapFace)face);
                         GL.Clear(withDepth, true, clear);
