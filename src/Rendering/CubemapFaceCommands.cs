@@ -94,10 +94,10 @@ namespace TSDynamicLights.Rendering
                 // Each face reads its own slice of the transform buffer; offset 10 with faceStride
                 // 4 gives face 3 the offset 22.
                 properties.SetInt(MeshOffset, offset + face * faceStride);
-            // The argument offset is in bytes: 20 bytes hold five 32-bit indirect arguments, six
-            // draws per renderer, so rendererIndex 2 and face 3 read at (2 * 6 + 3) * 20 = 300.
-            faces[face].DrawMeshInstancedIndirect(mesh, submesh, material, shaderPass, args, (rendererIndex * CubeFaceCount + face) * IndirectArgsStride, properties);
-        }
+                // The argument offset is in bytes: 20 bytes hold five 32-bit indirect arguments, six
+                // draws per renderer, so rendererIndex 2 and face 3 read at (2 * 6 + 3) * 20 = 300.
+                faces[face].DrawMeshInstancedIndirect(mesh, submesh, material, shaderPass, args, (rendererIndex * CubeFaceCount + face) * IndirectArgsStride, properties);
+            }
         }
 
         /// <summary>
@@ -137,42 +137,42 @@ namespace TSDynamicLights.Rendering
             else
             {
                 for (int face = 0; face < CubeFaceCount; face++)
-            {
-                int bit = 1 << face;
-                if ((faceMask & bit) == 0)
-                    continue;
-
-                // The shared camera is moved for every rendered face, so afterwards it stays posed
-                // at the last one.
-                camera.transform.SetPositionAndRotation(eye, Rotations[face]);
-                var boardFace = boardFaces != null ? boardFaces[face] : null;
-                bool shadeFloor = hasFloor && (floorFaceMask & bit) != 0;
-                // Buffers stay attached only around one RenderToCubemap call and are removed in
-                // finally blocks, so a failing face leaves nothing attached to the camera.
-                if (boardFace != null)
-                    camera.AddCommandBuffer(CameraEvent.BeforeForwardOpaque, boardFace);
-                try
                 {
-                    if (shadeFloor)
-                        camera.AddCommandBuffer(CameraEvent.BeforeForwardOpaque, _floor);
+                    int bit = 1 << face;
+                    if ((faceMask & bit) == 0)
+                        continue;
+
+                    // The shared camera is moved for every rendered face, so afterwards it stays posed
+                    // at the last one.
+                    camera.transform.SetPositionAndRotation(eye, Rotations[face]);
+                    var boardFace = boardFaces != null ? boardFaces[face] : null;
+                    bool shadeFloor = hasFloor && (floorFaceMask & bit) != 0;
+                    // Buffers stay attached only around one RenderToCubemap call and are removed in
+                    // finally blocks, so a failing face leaves nothing attached to the camera.
+                    if (boardFace != null)
+                        camera.AddCommandBuffer(CameraEvent.BeforeForwardOpaque, boardFace);
                     try
                     {
-                        // The mask passed renders just this face. A false result becomes an
-                        // exception, which skips the remaining faces and the miniature pass.
-                        if (!camera.RenderToCubemap(boardTarget, bit))
-                            throw new InvalidOperationException("Rendering the shadow cubemap face failed.");
+                        if (shadeFloor)
+                            camera.AddCommandBuffer(CameraEvent.BeforeForwardOpaque, _floor);
+                        try
+                        {
+                            // The mask passed renders just this face. A false result becomes an
+                            // exception, which skips the remaining faces and the miniature pass.
+                            if (!camera.RenderToCubemap(boardTarget, bit))
+                                throw new InvalidOperationException("Rendering the shadow cubemap face failed.");
+                        }
+                        finally
+                        {
+                            if (shadeFloor)
+                                camera.RemoveCommandBuffer(CameraEvent.BeforeForwardOpaque, _floor);
+                        }
                     }
                     finally
                     {
-                        if (shadeFloor)
-                            camera.RemoveCommandBuffer(CameraEvent.BeforeForwardOpaque, _floor);
+                        if (boardFace != null)
+                            camera.RemoveCommandBuffer(CameraEvent.BeforeForwardOpaque, boardFace);
                     }
-                }
-                finally
-                {
-                    if (boardFace != null)
-                        camera.RemoveCommandBuffer(CameraEvent.BeforeForwardOpaque, boardFace);
-                }
                 }
             }
             // The value returned is the miniature face mask, not the set of board faces rendered.
@@ -215,22 +215,22 @@ namespace TSDynamicLights.Rendering
             else
             {
                 for (int face = 0; face < CubeFaceCount; face++)
-            {
-                int bit = 1 << face;
-                if ((miniatureFaceMask & bit) == 0)
-                    continue;
+                {
+                    int bit = 1 << face;
+                    if ((miniatureFaceMask & bit) == 0)
+                        continue;
 
-                camera.transform.SetPositionAndRotation(eye, Rotations[face]);
-                camera.AddCommandBuffer(CameraEvent.BeforeForwardOpaque, _miniatures[face]);
-                try
-                {
-                    if (!camera.RenderToCubemap(miniatureTarget, bit))
-                        throw new InvalidOperationException("Rendering the miniature shadow face failed.");
-                }
-                finally
-                {
-                    camera.RemoveCommandBuffer(CameraEvent.BeforeForwardOpaque, _miniatures[face]);
-                }
+                    camera.transform.SetPositionAndRotation(eye, Rotations[face]);
+                    camera.AddCommandBuffer(CameraEvent.BeforeForwardOpaque, _miniatures[face]);
+                    try
+                    {
+                        if (!camera.RenderToCubemap(miniatureTarget, bit))
+                            throw new InvalidOperationException("Rendering the miniature shadow face failed.");
+                    }
+                    finally
+                    {
+                        camera.RemoveCommandBuffer(CameraEvent.BeforeForwardOpaque, _miniatures[face]);
+                    }
                 }
             }
             // Returns exactly the faces that were rendered.
